@@ -21,7 +21,7 @@ namespace uBolometerDLL
         {
             var rc = _controlObject.WatchdogEnable(state);
             
-            if (rc == EnErrorCodes.ErrSuccess)
+            if (rc == EnErrorCodes.ErrNone)
             {
                 // Updated only on success, so a failed call leaves the last confirmed state. It
                 // starts false whatever the device state is.

@@ -286,4 +286,14 @@ namespace uBolometerDLL {
         ConstantPower = 4,
     }
 
+    /// <summary>
+    /// TempControl.Status flags: Running or Idle, with Disabled added when the TEC is switched off.
+    /// </summary>
+    public enum EnTecStatus
+    {
+        Idle = 0,
+        Running = 1,
+        Disabled = 2,
+    }
+
 }

@@ -602,9 +602,9 @@ namespace uBolometerDLL
 
                 EnDetectorTypes myEnumVariable = EnDetectorTypes.ULIS_UL05251_026;
 
-                // Up to five reads are made while the type still comes back as Undefined. A byte
+                // Up to five reads are made while the type still comes back as UnknownDetector. A byte
                 // that is not a defined EnDetectorTypes member leaves the previous value, which
-                // starts as ULIS_UL05251_026. That fallback is not Undefined, so it also ends the
+                // starts as ULIS_UL05251_026. That fallback is not UnknownDetector, so it also ends the
                 // loop.
                 ushort i = 0;
                 do {
@@ -619,7 +619,7 @@ namespace uBolometerDLL
                     }
                     _cardProperties.DetectorConfig.DetectorType = myEnumVariable;
                     i++;
-                } while ((i < 5) && (_cardProperties.DetectorConfig.DetectorType == EnDetectorTypes.Undefined));
+                } while ((i < 5) && (_cardProperties.DetectorConfig.DetectorType == EnDetectorTypes.UnknownDetector));
 
                 // Placeholder only; it is replaced from register 100136 (divider × 1000 Hz) on the
                 // next two lines.
@@ -682,7 +682,8 @@ namespace uBolometerDLL
                 _cardProperties.DetectorConfig.EmitterSettings = setting;
                 _controlObject.ReadFromCard(157, out _cardProperties.DetectorConfig.EmitterFrequency);
                 _controlObject.ReadFromCard(167, out _cardProperties.DetectorConfig.EmitterDutyCycle);
-                _controlObject.ReadFromCard(100046, out _cardProperties.DetectorConfig.EmitterDutyCyclePercentage);
+                _controlObject.ReadFromCard(100046, out byte dutyCyclePercentage);
+                _cardProperties.DetectorConfig.EmitterDutyCyclePercentage = dutyCyclePercentage;
                 _controlObject.ReadFromCard(192, out byte modsource);
                 _cardProperties.DetectorConfig.ModulationSource = EnModSource.Off;
                 switch (modsource)

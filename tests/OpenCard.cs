@@ -1,0 +1,52 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using uBolometerDLL;
+using Xunit;
+
+// One card stand-in serves the whole test process, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace uBolometerDLL.Tests
+{
+    /// <summary>
+    /// A UBolometer opened on the stand-in card the way a caller opens it, and shut down again on
+    /// Dispose.
+    /// </summary>
+    internal sealed class OpenCard : IDisposable
+    {
+        public const string Serial = "12345";
+
+        public readonly UBolometer Bolometer = new UBolometer(Serial);
+
+        public OpenCard(bool readProperties = true)
+        {
+            Bolometer.Initialise(Serial, out string _);
+            if (readProperties)
+            {
+                Bolometer.ReadPropertiesWithoutGainOffset(out CardProperties _);
+            }
+        }
+
+        public void Dispose()
+        {
+            Bolometer.Shutdown(out string _);
+            Bolometer.Dispose();
+        }
+
+        public static string ErrorOf(Action action)
+        {
+            return Assert.Throws<UbolException>(action).Message;
+        }
+
+        public static void WaitFor(Func<bool> condition, int milliseconds = 3000)
+        {
+            var timer = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(timer.ElapsedMilliseconds < milliseconds, "timed out");
+                Thread.Sleep(20);
+            }
+        }
+    }
+}
