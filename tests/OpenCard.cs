@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using uBolometerDLL;
 using Xunit;
@@ -19,11 +20,21 @@ namespace uBolometerDLL.Tests
 
         public readonly UBolometer Bolometer = new UBolometer(Serial);
 
+        /// <summary>
+        /// With readProperties the card first goes back to streaming raw frames of its whole area,
+        /// as at power-up, and its properties are read.
+        /// </summary>
         public OpenCard(bool readProperties = true)
         {
             Bolometer.Initialise(Serial, out string _);
             if (readProperties)
             {
+                Bolometer.ProxyControlDataWriteTargetDevice((int)EnFpgaRegs.OperatingMode, (byte)EnOperatingModes.RawFrame);
+                Bolometer.ProxyControlDataWriteTargetDevice((int)EnFpgaRegs.ActiveAreaStartCol, (ushort)0);
+                Bolometer.ProxyControlDataWriteTargetDevice((int)EnFpgaRegs.ActiveAreaEndCol, (ushort)319);
+                Bolometer.ProxyControlDataWriteTargetDevice((int)EnFpgaRegs.ActiveAreaStartRow, (ushort)0);
+                Bolometer.ProxyControlDataWriteTargetDevice((int)EnFpgaRegs.ActiveAreaEndRow, (ushort)239);
+                Bolometer.ProxyControlDataWriteTargetDevice((int)EnFpgaRegs.ControlL, (ushort)0x60);
                 Bolometer.ReadPropertiesWithoutGainOffset(out CardProperties _);
             }
         }
@@ -37,6 +48,13 @@ namespace uBolometerDLL.Tests
         public static string ErrorOf(Action action)
         {
             return Assert.Throws<UbolException>(action).Message;
+        }
+
+        public static string TempFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ubolometer-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
         }
 
         public static void WaitFor(Func<bool> condition, int milliseconds = 3000)

@@ -26,7 +26,7 @@
 //     duty cycle 50 %; DRAM 256 MiB; detector type 2; raw frames; pixel thresholds -2000 / 2000;
 //     chopper park trim 128.
 //   Files: none, so the gain, dark and LabVIEW storage calibrations are invalid.
-//   Frames: one every 50 ms while running. Raw, averaged and raw capture pixels are
+//   Frames: one every 50 ms while running; one that finds the 1 MiB USB FIFO full is lost. Raw, averaged and raw capture pixels are
 //     row + column + frame counter (detector coordinates); locked-in pixels are the pair
 //     (3 x that, 4 x that), whose magnitude is 5 x that.
 //   The detector temperature in a frame is the TEC set point, as this detector's 24-bit reading.
@@ -128,7 +128,7 @@ namespace FTD2XX_NET
         // FPGA control register bits
         private const uint Run = 1 << 5, Continuous = 1 << 6;
 
-        private const int HeaderLength = 2047, UploadChunk = 4096, FramePeriodMs = 50, WatchdogTimeoutMs = 2000, ScdActionMs = 300;
+        private const int HeaderLength = 2047, UploadChunk = 4096, FifoBytes = 1024 * 1024, FramePeriodMs = 50, WatchdogTimeoutMs = 2000, ScdActionMs = 300;
         private const byte HwRev = 2;
         private const string DetectorSerial = "UL05251-0417", GainFile = "1:/gains.bin", DarkFile = "1:/offsets.bin",
             StorageFile = "0:/lvstore.bin", FpgaFile = "fpga.rbf";
@@ -447,18 +447,19 @@ namespace FTD2XX_NET
         {
             Tick();
             uint control = Get(FpgaControl, 2);
-            if (_bootloader || (control & Run) == 0 || Ports[1].Pending > 0 || Clock.ElapsedMilliseconds < _nextFrame)
+            if (_bootloader || (control & Run) == 0 || Clock.ElapsedMilliseconds < _nextFrame)
                 return;
             _nextFrame = Clock.ElapsedMilliseconds + FramePeriodMs;
             if ((control & Continuous) == 0)
                 Put(FpgaControl, control & ~Run, 2);
 
             byte[] frame = Frame();
-            if (frame != null)
-            {
+            if (frame == null)
+                return;
+            // a frame that does not fit in the USB FIFO, while the host is not reading, is lost
+            if (Ports[1].Pending == 0 || Ports[1].Pending + frame.Length <= FifoBytes)
                 Ports[1].Add(frame);
-                _frameCounter++;
-            }
+            _frameCounter++;
         }
 
         private static byte[] Frame()
