@@ -981,7 +981,7 @@ namespace uBolometerDLL
             myTc.Status = ((microStatusReg & 1)>0) ? (byte)EnTecStatus.Running : (byte)EnTecStatus.Idle;
 
             sc += _controlObject.ReadMicroControlReg(out uint microControlReg);
-            myTc.Status |= ((microControlReg & 1)>0) ? (byte)0 : (byte)EnTecStatus.Disabled;
+            myTc.Status |= ((microControlReg & 1)>0) ? (byte)EnTecStatus.Disabled : (byte)0;
 
             sc += _controlObject.ReadFromCard(30, out ushort res);
             myTc.TecCurrent = res;
@@ -1010,7 +1010,7 @@ namespace uBolometerDLL
             myTc.Status = ((microStatusReg & 4)>0) ? (byte)EnTecStatus.Running : (byte)EnTecStatus.Idle;
 
             sc += _controlObject.ReadMicroControlReg(out uint microControlReg);
-            myTc.Status |= ((microControlReg & 8)>0) ? (byte)0 : (byte)EnTecStatus.Disabled;
+            myTc.Status |= ((microControlReg & 8)>0) ? (byte)EnTecStatus.Disabled : (byte)0;
 
             sc += _controlObject.ReadFromCard(624, out ushort res);
             myTc.TecCurrent = res;

@@ -293,7 +293,7 @@ namespace uBolometerDLL.Tests
                 int frameNumber = int.Parse(lines[0].Split(',')[0].Split(':')[1]);
                 Assert.Equal(81, lines.Length);
                 Assert.Equal(160, lines[1].Split(',').Length);
-                Assert.Equal((byte)(200 + frameNumber), int.Parse(lines[1].Split(',')[0]));
+                Assert.Equal(200 + frameNumber, int.Parse(lines[1].Split(',')[0]));
                 return frameNumber;
             }).ToArray();
             Assert.Equal((byte)(numbers[0] + 2), numbers[1]);

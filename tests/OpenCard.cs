@@ -20,6 +20,9 @@ namespace uBolometerDLL.Tests
 
         public readonly UBolometer Bolometer = new UBolometer(Serial);
 
+        private FrameData _lastFrame;
+        private int _frames;
+
         /// <summary>
         /// With readProperties the card first goes back to streaming raw frames of its whole area,
         /// as at power-up, and its properties are read.
@@ -27,6 +30,11 @@ namespace uBolometerDLL.Tests
         public OpenCard(bool readProperties = true)
         {
             Bolometer.Initialise(Serial, out string _);
+            Bolometer.RawFrameEvent += frame =>
+            {
+                _lastFrame = frame;
+                Interlocked.Increment(ref _frames);
+            };
             if (readProperties)
             {
                 Bolometer.ProxyControlDataWriteTargetDevice((int)EnFpgaRegs.OperatingMode, (byte)EnOperatingModes.RawFrame);
@@ -43,6 +51,16 @@ namespace uBolometerDLL.Tests
         {
             Bolometer.Shutdown(out string _);
             Bolometer.Dispose();
+        }
+
+        /// <summary>
+        /// The second raw frame from now, so one made after anything already on its way.
+        /// </summary>
+        public FrameData NextRawFrame()
+        {
+            int start = _frames;
+            WaitFor(() => _frames >= start + 2);
+            return _lastFrame;
         }
 
         public static string ErrorOf(Action action)

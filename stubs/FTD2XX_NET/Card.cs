@@ -10,9 +10,9 @@
 //   The checksum is the low byte of the sum of every byte before it.
 //
 // Power-up state, one ULIS_UL05251_026 detector:
-//   USB: control port FT232R 0x415A1001 serial 12345 at LocId 0x1011; data port FT2232H 0x415A1002
-//     serial 12345 at 0x1012 (channel A lists as 12345A); TTL232RG-VIP service cable FT232R
-//     0x04036001 serial FTVIP001 at 0x1021.
+//   USB, in list order: TTL232RG-VIP service cable FT232R 0x04036001 serial FTVIP001 at LocId
+//     0x1021; control port FT232R 0x415A1001 serial 12345 at 0x1011; data port FT2232H 0x415A1002
+//     serial 12345 at 0x1012 (its channel A lists as 12345A).
 //   Micro (EnMicroRegs): firmware 6.2 build 1234, boot version 1.3, device type 1.2, HW rev 2;
 //     control register 0x40000000 (watchdog disabled, both TECs enabled); board temperatures
 //     31.2, 30.5 and 29.8 C; TEC 850 mA, 1200 mV, 3000; Sagnac TEC 420 mA, 900 mV, 2500;
@@ -89,10 +89,13 @@ namespace FTD2XX_NET
 
         internal static readonly UsbPort[] Ports =
         {
+            new UsbPort { Type = FTDI.FT_DEVICE.FT_DEVICE_232R, LocId = 0x1021, VendorId = 0x0403, ProductId = 0x6001, Serial = "FTVIP001", Description = "TTL232RG-VIP" },
             new UsbPort { Type = FTDI.FT_DEVICE.FT_DEVICE_232R, LocId = 0x1011, VendorId = 0x415A, ProductId = 0x1001, Serial = "12345", Description = "Microbolometer Control Port" },
-            new UsbPort { Type = FTDI.FT_DEVICE.FT_DEVICE_2232H, LocId = 0x1012, VendorId = 0x415A, ProductId = 0x1002, Serial = "12345", Description = "Microbolometer Data Port" },
-            new UsbPort { Type = FTDI.FT_DEVICE.FT_DEVICE_232R, LocId = 0x1021, VendorId = 0x0403, ProductId = 0x6001, Serial = "FTVIP001", Description = "TTL232RG-VIP" }
+            new UsbPort { Type = FTDI.FT_DEVICE.FT_DEVICE_2232H, LocId = 0x1012, VendorId = 0x415A, ProductId = 0x1002, Serial = "12345", Description = "Microbolometer Data Port" }
         };
+
+        private static UsbPort Control => Ports[1];
+        private static UsbPort Data => Ports[2];
 
         // commands (EnCommands)
         private const ushort FwVerGet = 0x03, ResetSoft = 0x04, GetDevType = 0x05, HwRevision = 0x06, ResetCold = 0x07,
@@ -212,7 +215,7 @@ namespace FTD2XX_NET
         // Bytes written to a port: the control port takes commands; the others ignore them.
         internal static void Receive(UsbPort port, byte[] data, int count)
         {
-            if (port != Ports[0])
+            if (port != Control)
                 return;
             lock (Lock)
             {
@@ -253,7 +256,7 @@ namespace FTD2XX_NET
         {
             lock (Lock)
             {
-                if (port == Ports[1])
+                if (port == Data)
                     Stream();
                 return (uint)port.Pending;
             }
@@ -457,8 +460,8 @@ namespace FTD2XX_NET
             if (frame == null)
                 return;
             // a frame that does not fit in the USB FIFO, while the host is not reading, is lost
-            if (Ports[1].Pending == 0 || Ports[1].Pending + frame.Length <= FifoBytes)
-                Ports[1].Add(frame);
+            if (Data.Pending == 0 || Data.Pending + frame.Length <= FifoBytes)
+                Data.Add(frame);
             _frameCounter++;
         }
 
