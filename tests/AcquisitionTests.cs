@@ -128,7 +128,11 @@ namespace uBolometerDLL.Tests
                 b.AveragedFrameEvent += averaged.Enqueue;
 
                 b.SetActiveArea(100, 60, 279, 179);
+                b.PowerMode = EnPowerMode.ConstantResistance;
                 b.UpdateDetectorSettings();
+                Assert.Equal(new ushort[] { 180, 120 }, new[] { b.GetActiveArea().Cols, b.GetActiveArea().Rows });
+                b.ProxyControlDataThreadReadFromTargetDevice((int)EnMicroRegs.PowerMode, out byte powerMode);
+                Assert.Equal((byte)EnPowerMode.ConstantResistance, powerMode);
                 OpenCard.WaitFor(() => raw.Any(f => f.Data.GetLength(0) == 120));
                 FrameData frame = raw.First(f => f.Data.GetLength(0) == 120);
                 Assert.Equal(120, frame.Data.GetLength(0));

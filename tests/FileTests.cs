@@ -51,8 +51,8 @@ namespace uBolometerDLL.Tests
                 }
 
                 Assert.Equal(EnErrorCodes.ErrNone, b.DownloadLabviewStorageFile(source, out string _));
-                Assert.Equal(EnErrorCodes.ErrNone, b.UploadLabviewStorageFile(out byte[] storage, out string _));
-                Assert.Equal(File.ReadAllBytes(source), storage);
+                Assert.Equal(EnErrorCodes.ErrNone, b.UploadLabviewStorageFile(back, out string _));
+                Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(back));
                 Assert.Equal(EnErrorCodes.ErrNone, b.EraseLabviewStorageFile(out string _));
                 Assert.Equal(EnErrorCodes.ErrFileError, b.UploadLabviewStorageFile(back, out string _));
 
@@ -158,8 +158,10 @@ namespace uBolometerDLL.Tests
                 b.OperatingMode = EnOperatingModes.LabviewStorageFile;
                 b.UpdateDetectorSettings();
                 OpenCard.WaitFor(() => received != null);
+                b.UploadLabviewStorageFile(out byte[] back, out string _);
                 b.EraseLabviewStorageFile(out string _);
                 Assert.Equal(storage, received);
+                Assert.Equal(storage, back);
             }
         }
 
@@ -171,6 +173,7 @@ namespace uBolometerDLL.Tests
             using (var card = new OpenCard())
             {
                 UBolometer b = card.Bolometer;
+                Assert.Equal(EnErrorCodes.ErrComms.ToString(), OpenCard.ErrorOf(() => b.DownloadMicroFirmware(image)));
                 b.ResetMicroToBootloader();
                 Assert.Equal(EnErrorCodes.ErrInBootloader.ToString(), OpenCard.ErrorOf(() => b.Initialise(OpenCard.Serial, out string _)));
 

@@ -15,20 +15,22 @@
 //     serial 12345 at 0x1012 (its channel A lists as 12345A).
 //   Micro (EnMicroRegs): firmware 6.2 build 1234, boot version 1.3, device type 1.2, HW rev 2;
 //     control register 0x40000000 (watchdog disabled, both TECs enabled); board temperatures
-//     31.2, 30.5 and 29.8 C; TEC 850 mA, 1200 mV, 3000; Sagnac TEC 420 mA, 900 mV, 2500;
-//     emitter 200 mW on, 20 mW off, 5 Hz, duty cycle 5, internal modulation, constant power,
-//     12.5 / 11.0 ohm; detector set point 30 C; Sagnac set point 25 C, heat and cool limits
-//     2000, voltage limit 5000; pixel thresholds -2000 / 2000; detector HW rev 3, ESN
-//     0x05251000..0x05251003, dip probe ESN 0x00D1B0E5, detector serial UL05251-0417; I2C
-//     devices 0x1F found and ok, with 3 errors on the main DAC and 1 on the first sensor.
+//     31.2, 30.5 and 29.8 C; TEC current, voltage and temperature readings 850, 1200, 3000, and
+//     the Sagnac TEC's 420, 900, 2500; emitter 200 mW on, 20 mW off, 5 Hz, duty cycle 5,
+//     internal modulation, constant power, 12.5 / 11.0 ohm; detector set point 30 C; Sagnac set
+//     point 25 C, heat and cool limits 2000, voltage limit 5000; pixel thresholds -2000 / 2000;
+//     detector HW rev 3, ESN 0x05251000..0x05251003, dip probe ESN 0x00D1B0E5, detector serial
+//     UL05251-0417; I2C devices 0x1F found and ok, with 3 errors on the main DAC and 1 on the
+//     first sensor.
 //   FPGA (EnFpgaRegs): version 7.16 build 55; control 0x0060 (running continuously); maximum and
 //     active area 320 x 240; pixel clock 10000 kHz; exposure 100 clocks (10 us); grab time 4;
 //     duty cycle 50 %; DRAM 256 MiB; detector type 2; raw frames; pixel thresholds -2000 / 2000;
 //     chopper park trim 128.
 //   Files: none, so the gain, dark and LabVIEW storage calibrations are invalid.
-//   Frames: one every 50 ms while running; one that finds the 1 MiB USB FIFO full is lost. Raw, averaged and raw capture pixels are
-//     row + column + frame counter (detector coordinates); locked-in pixels are the pair
-//     (3 x that, 4 x that), whose magnitude is 5 x that.
+//   Frames: one every 50 ms while running; one that finds the 1 MiB USB FIFO full is lost, though
+//     its number is used. Raw, averaged and raw capture pixels are row + column + frame number
+//     (detector coordinates); locked-in pixels are the pair (3 x that, 4 x that), whose magnitude
+//     is 5 x that.
 //   The detector temperature in a frame is the TEC set point, as this detector's 24-bit reading.
 //   The watchdog, once enabled, resets the micro if it is not pinged for 2 s. An SCD action
 //   runs for 300 ms.
@@ -131,7 +133,8 @@ namespace FTD2XX_NET
         // FPGA control register bits
         private const uint Run = 1 << 5, Continuous = 1 << 6;
 
-        private const int HeaderLength = 2047, UploadChunk = 4096, FifoBytes = 1024 * 1024, FramePeriodMs = 50, WatchdogTimeoutMs = 2000, ScdActionMs = 300;
+        private const int HeaderLength = 2047, UploadChunk = 4096, FifoBytes = 1024 * 1024, FramePeriodMs = 50,
+            WatchdogTimeoutMs = 2000, ScdActionMs = 300;
         private const byte HwRev = 2;
         private const string DetectorSerial = "UL05251-0417", GainFile = "1:/gains.bin", DarkFile = "1:/offsets.bin",
             StorageFile = "0:/lvstore.bin", FpgaFile = "fpga.rbf";
@@ -316,8 +319,9 @@ namespace FTD2XX_NET
                 case DownloadFile:
                     return StartTransfer(Encoding.ASCII.GetString(payload, 4, payload.Length - 4), BitConverter.ToInt32(payload, 0));
                 case FwErase:
-                    _erased = true;
-                    return Empty;
+                    // only the bootloader erases the application
+                    _erased = _bootloader;
+                    return _bootloader ? Empty : null;
                 case FwEraseStat:
                     return new[] { (byte)(_erased ? 1 : 0) };
                 case DownloadInit:
