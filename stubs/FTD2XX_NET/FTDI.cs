@@ -33,7 +33,6 @@ namespace FTD2XX_NET
         public class FT_PURGE
         {
             public const byte FT_PURGE_RX = 0x01;
-            public const byte FT_PURGE_TX = 0x02;
         }
 
         public class FT_DEVICE_INFO_NODE
