@@ -71,8 +71,11 @@ namespace uBolometerDLL
 
         public void CloseDown()
         {
-            _port?.Close();
-            _port = null;
+            lock (_commandLock)
+            {
+                _port?.Close();
+                _port = null;
+            }
         }
 
         public bool FindPort(string serialNumber)
@@ -146,6 +149,11 @@ namespace uBolometerDLL
                 {
                     throw new UbolException(EnErrorCodes.ErrUnitDisconnected.ToString());
                 }
+                // the length field holds 16 bits
+                if (txData.Length > ushort.MaxValue)
+                {
+                    return NoReply;
+                }
 
                 var message = new byte[txData.Length + 5];
                 BitConverter.GetBytes((ushort)cmdNum).CopyTo(message, 0);
@@ -200,13 +208,13 @@ namespace uBolometerDLL
             var chunk = new byte[count];
             while (count > 0)
             {
+                if (timer.ElapsedMilliseconds > timeout)
+                    return false;
                 uint available = 0;
                 uint read = 0;
                 _port.GetRxBytesAvailable(ref available);
                 if (available == 0)
                 {
-                    if (timer.ElapsedMilliseconds > timeout)
-                        return false;
                     Thread.Sleep(1);
                     continue;
                 }
@@ -455,6 +463,8 @@ namespace uBolometerDLL
 
         public int UpgradeMicroFirmware(string fileName)
         {
+            if (File.Exists(fileName) == false)
+                return NoReply;
             byte[] image = File.ReadAllBytes(fileName);
 
             // the bootloader erases the application, reports the erase done, then takes the image

@@ -446,6 +446,7 @@ namespace uBolometerDLL
                 // succeeds. A card whose status read fails is treated as in the bootloader, and
                 // the data thread is not started.
                 inBootLoader = true;  //  if we have found the serial number then assume we are in the bootloader until proved otherwise
+                _controlObject.ProgressUpdate -= ControlObject_ProgressUpdate;
                 _controlObject.ProgressUpdate += ControlObject_ProgressUpdate;
 
                 // did we find it

@@ -138,7 +138,8 @@ namespace uBolometerDLL.Tests
                 OpenCard.WaitFor(() => b.Initialised());
 
                 b.RunScdAutoCompensation();
-                Assert.True(card.NextRawFrame().MicroControlReg.ScdRunAutocompensation);
+                b.ProxyControlDataThreadReadFromTargetDevice((int)EnMicroRegs.Control0, out uint control);
+                Assert.True(new StMicroControlReg(control).ScdRunAutocompensation);
                 OpenCard.WaitFor(() => !card.NextRawFrame().MicroControlReg.ScdRunAutocompensation);
 
                 b.Shutdown(out string _);
@@ -231,7 +232,7 @@ namespace uBolometerDLL.Tests
                 b.ProxyControlDataThreadReadBoardTemp(2, out float temperature);
                 b.ProxyControlDataThreadReadLiveModulationValues(out float _, out float _, out float resistance, out float _);
                 Assert.Equal(new object[] { (byte)1, (byte)2, (byte)2, "UL05251-0417", 0.1f * 298, 12.5f }, new object[] { major, minor, hwRev, serial, temperature, resistance });
-                Assert.Equal("1.00.00", b.ProxyControlDataThreadFTDIVersion());
+                Assert.Equal("1.02.03", b.ProxyControlDataThreadFTDIVersion());
                 Assert.Equal("1.00.00", b.ProxyControlDataThreadFTDILibraryVersion());
 
                 Assert.Equal(0, b.ProxyControlDataThreadReadFrameHeader(out byte[] header));

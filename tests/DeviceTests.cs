@@ -60,7 +60,7 @@ namespace uBolometerDLL.Tests
 
             using (var card = new OpenCard(false))
             {
-                Assert.Equal("1.00.00", card.Bolometer.FtdiDriverVersion());
+                Assert.Equal("1.02.03", card.Bolometer.FtdiDriverVersion());
                 Assert.Equal("1.00.00", card.Bolometer.FtdiLibraryVersion());
             }
         }

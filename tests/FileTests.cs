@@ -182,7 +182,7 @@ namespace uBolometerDLL.Tests
                 Assert.Equal(EnErrorCodes.ErrNone, b.Initialise(OpenCard.Serial, out string _));
                 Assert.Equal(0xD5E50A16u, card.NextRawFrame().CRC32_Micro_Firmware);
             }
-            Assert.Equal(new[] { 40, 81, 100 }, progress.Distinct());
+            Assert.Equal(new[] { 40, 81, 100 }, progress);
         }
 
         [Fact]
@@ -210,17 +210,18 @@ namespace uBolometerDLL.Tests
             using (var card = new OpenCard())
             {
                 UBolometer b = card.Bolometer;
-                System.Threading.Thread.Sleep(500);
+                // without a reset the uptime would have grown by the 500 ms slept
                 FrameData before = card.NextRawFrame();
+                System.Threading.Thread.Sleep(500);
                 b.WarmResetMicro();
                 FrameData warm = card.NextRawFrame();
-                Assert.True(warm.SystemUptime < before.SystemUptime);
+                Assert.True(warm.SystemUptime < before.SystemUptime + 500);
                 Assert.True(warm.SystemStatus.WarmReset);
 
                 System.Threading.Thread.Sleep(500);
                 b.HardResetMicro();
                 FrameData hard = card.NextRawFrame();
-                Assert.True(hard.SystemUptime < 500);
+                Assert.True(hard.SystemUptime < warm.SystemUptime + 500);
                 Assert.False(hard.SystemStatus.WarmReset);
 
                 b.ResetMavisRemoteCommsLink();

@@ -540,8 +540,8 @@ namespace FTD2XX_NET
             h[11] = (byte)(reading >> 8);
             h[12] = (byte)(reading >> 16);
             PutBytes(h, 14, 0x03FF, 2);  // frame status: every condition good (its flags are active-low)
+            // the 16-bit detector status at 26 stays 0, so the 32-bit one at 517 is read
             uint detector = Get(DetectorStatus, 4), status = Get(MicroStatus, 4);
-            PutBytes(h, 26, detector, 2);
             PutBytes(h, 517, detector, 4);
             PutBytes(h, 102, status, 2);
             PutBytes(h, 138, status >> 16, 2);

@@ -108,7 +108,7 @@ namespace FTD2XX_NET
         }
 
         // the stand-in's own version numbers, in the driver's 0x00MMmmbb form
-        private const uint DriverVersion = 0x00010000;
+        private const uint DriverVersion = 0x00010203;
         private const uint LibraryVersion = 0x00010000;
 
         private UsbPort _port;
@@ -238,30 +238,34 @@ namespace FTD2XX_NET
             return PortStatus();
         }
 
+        // Another thread may close this handle, so each call takes the port once.
         public FT_STATUS GetRxBytesAvailable(ref uint rxQueue)
         {
-            if (_port == null)
+            UsbPort port = _port;
+            if (port == null)
                 return FT_STATUS.FT_DEVICE_NOT_OPENED;
-            rxQueue = Card.Available(_port);
+            rxQueue = Card.Available(port);
             return FT_STATUS.FT_OK;
         }
 
         public FT_STATUS Read(byte[] dataBuffer, uint numBytesToRead, ref uint numBytesRead)
         {
-            if (_port == null)
+            UsbPort port = _port;
+            if (port == null)
                 return FT_STATUS.FT_DEVICE_NOT_OPENED;
             lock (Card.Lock)
             {
-                numBytesRead = (uint)_port.Take(dataBuffer, (int)Math.Min(numBytesToRead, dataBuffer.Length));
+                numBytesRead = (uint)port.Take(dataBuffer, (int)Math.Min(numBytesToRead, dataBuffer.Length));
             }
             return FT_STATUS.FT_OK;
         }
 
         public FT_STATUS Write(byte[] dataBuffer, int numBytesToWrite, ref uint numBytesWritten)
         {
-            if (_port == null)
+            UsbPort port = _port;
+            if (port == null)
                 return FT_STATUS.FT_DEVICE_NOT_OPENED;
-            Card.Receive(_port, dataBuffer, numBytesToWrite);
+            Card.Receive(port, dataBuffer, numBytesToWrite);
             numBytesWritten = (uint)numBytesToWrite;
             return FT_STATUS.FT_OK;
         }
