@@ -37,7 +37,6 @@ namespace uBolometerDLL
         private readonly uint _baudRate;
         private readonly DebugLogger _debugLogger;
         private FTDI.FT_DEVICE_INFO_NODE[] _ftdiDevices;
-        private string _serialNumber;
 
         private FTDI _port; // uBolo control USB
 
@@ -54,7 +53,6 @@ namespace uBolometerDLL
             _ftdiDevices = ftdiDevices;
             _baudRate = baudRate;
             _debugLogger = debugLogger;
-            _serialNumber = serialNumber;
         }
 
         ~ClsControlThread()
@@ -86,7 +84,6 @@ namespace uBolometerDLL
             else
                 _port.Close();
 
-            _serialNumber = serialNumber;
             if (_ftdiDevices == null)
                 return false;
 
@@ -97,7 +94,7 @@ namespace uBolometerDLL
 
                 // The control port is the FT232R whose serial is the given one. An empty serial
                 // accepts the first control port.
-                bool isDevice = (_serialNumber == info.SerialNumber) || (_serialNumber == "");
+                bool isDevice = (serialNumber == info.SerialNumber) || (serialNumber == "");
                 if (isDevice && info.Type == FTDI.FT_DEVICE.FT_DEVICE_232R && (info.ID == _usbId || info.ID == _quanozoUsbId)
                     && _port.OpenByIndex(index) == FTDI.FT_STATUS.FT_OK)
                 {
