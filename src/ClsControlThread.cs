@@ -592,7 +592,7 @@ namespace uBolometerDLL
             var csv = new StringBuilder();
             for (int i = 0; i < fileContents.Length / 4; i++)
             {
-                csv.Append(BitConverter.ToSingle(fileContents, i * 4).ToString(CultureInfo.InvariantCulture));
+                csv.Append(BitConverter.ToSingle(fileContents, i * 4).ToString("R", CultureInfo.InvariantCulture));
                 csv.Append((i + 1) % cols == 0 ? Environment.NewLine : ",");
             }
             File.WriteAllText(fileName, csv.ToString());

@@ -322,6 +322,7 @@ namespace uBolometerDLL
                 f.CRC32_GainCal = BitConverter.ToUInt32(rxData, 455);
                 f.CRC32_DarkCal = BitConverter.ToUInt32(rxData, 459);
                 f.MicroControlReg = new StMicroControlReg(BitConverter.ToUInt32(rxData, 463));
+                f.WatchdogEnabled = !f.MicroControlReg.WatchdogDisable;
                 f.RemoteCommsResetCounter = BitConverter.ToUInt16(rxData, 467);
                 f.WatchdogCounter = BitConverter.ToUInt16(rxData, 469);
                 f.DdrResetCounter = BitConverter.ToUInt16(rxData, 471);

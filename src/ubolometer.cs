@@ -265,8 +265,8 @@ namespace uBolometerDLL
 
             _dataWorker.DoWork += _dataObject.DoWork;
             _dataWorker.ProgressChanged += DataProgress;
-            // The config is passed by reference, so later edits to _cardProperties.DetectorConfig
-            // are visible to the data object.
+            // The data object keeps a copy of the config, so later edits to
+            // _cardProperties.DetectorConfig reach it only through another SetDetectorConfig.
             _dataObject.SetDetectorConfig(ref _cardProperties.DetectorConfig);
             _dataWorker.RunWorkerAsync();
         }
@@ -674,7 +674,7 @@ namespace uBolometerDLL
                 _controlObject.ReadFromCard(100060, out dramsize);
                 _cardProperties.DetectorConfig.GrabTime = dramsize;
                 _controlObject.ReadFromCard(504, out irleds);
-                _cardProperties.DetectorConfig.PowerMode = EnPowerMode.ConstantPower;
+                _cardProperties.DetectorConfig.PowerMode = (EnPowerMode)irleds;
 
                 StModSetting setting = new StModSetting();
                 _controlObject.ReadFromCard(153, out setting.SetOnPowerMw);
@@ -783,12 +783,15 @@ namespace uBolometerDLL
                 _controlObject.ReadFromCard(1039, out _cardProperties.DetectorConfig.Esn[3]);
                 _controlObject.ReadFromCard(1063, out uint dipEsn);
                 _cardProperties.DetectorConfig.DipProbeEsn = dipEsn;
+                _controlObject.ReadFromCard((int)EnMicroRegs.LabviewStorageLength, out uint labviewStorageLength);
+                _dataObject.LabviewStorageLength = labviewStorageLength;
             }
             catch (Exception)
             {  
                 
             }
             cardProperties = _cardProperties;
+            _dataObject?.SetDetectorConfig(ref _cardProperties.DetectorConfig);
             return EnErrorCodes.ErrNone;
         }
 
@@ -1646,16 +1649,16 @@ namespace uBolometerDLL
                 // program the options we have just changed
                 bool restartDetector = false;
 
-                // A restart is needed only when the mode or the area size has changed. The data
-                // thread is stopped before the detector, so no frames in the old layout arrive
-                // while the area and mode registers are being rewritten.
-                if (_currentMode != _cardProperties.DetectorConfig.OperatingMode || _currentArea.Rows != _cardProperties.DetectorConfig.ActiveArea.Rows || _currentArea.Cols != _cardProperties.DetectorConfig.ActiveArea.Cols)
+                // A restart is needed only when the mode, the area size or the area's start has
+                // changed. The data thread is stopped before the detector, so no frames in the old
+                // layout arrive while the area and mode registers are being rewritten.
+                if (_currentMode != _cardProperties.DetectorConfig.OperatingMode || _currentArea.Rows != _cardProperties.DetectorConfig.ActiveArea.Rows || _currentArea.Cols != _cardProperties.DetectorConfig.ActiveArea.Cols || _currentArea.StartCol != _cardProperties.DetectorConfig.ActiveArea.StartCol || _currentArea.StartRow != _cardProperties.DetectorConfig.ActiveArea.StartRow)
                 {
                     restartDetector = true;
                     StopDataThread();
                     StopDetector();
 
-                    if (_currentArea.Rows != _cardProperties.DetectorConfig.ActiveArea.Rows || _currentArea.Cols != _cardProperties.DetectorConfig.ActiveArea.Cols)
+                    if (_currentArea.Rows != _cardProperties.DetectorConfig.ActiveArea.Rows || _currentArea.Cols != _cardProperties.DetectorConfig.ActiveArea.Cols || _currentArea.StartCol != _cardProperties.DetectorConfig.ActiveArea.StartCol || _currentArea.StartRow != _cardProperties.DetectorConfig.ActiveArea.StartRow)
                     {
                         _controlObject.WriteToCard(100020, _cardProperties.DetectorConfig.ActiveArea.StartCol);
                         _controlObject.WriteToCard(100024, _cardProperties.DetectorConfig.ActiveArea.EndCol);
@@ -1757,9 +1760,8 @@ namespace uBolometerDLL
                 if (restartDetector)
                 {
 
-                    // Area registers 100020 to 100032 are written only when the row or column
-                    // count differs from _currentArea. A new start position with the same size
-                    // therefore does not reach the card, and does not trigger this reset either.
+                    // Area registers 100020 to 100032 are written only when the size or the start
+                    // of the area differs from _currentArea.
                     if (areaChanged) // only need to reset the device if a parameter was changed that requires it, otherwise just restart the micro
                     {
                         _controlObject.ReadFromCard(100010, out ushort rxBuffer);

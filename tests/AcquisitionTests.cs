@@ -54,6 +54,7 @@ namespace uBolometerDLL.Tests
                 b.EmitterSetOffPower = 12;
                 b.ModulationSource = EnModSource.Cw;
                 b.LockInPhase = 90;
+                b.PowerMode = EnPowerMode.ConstantResistance;
                 b.EnableTemperatureFrameAverage = true;
                 Assert.Equal(EnErrorCodes.ErrNone, b.UpdateDetectorSettings());
             }
@@ -71,6 +72,7 @@ namespace uBolometerDLL.Tests
                 Assert.Equal(12, dc.EmitterSettings.SetOffPowerMw);
                 Assert.Equal(EnModSource.Cw, dc.ModulationSource);
                 Assert.Equal(90, dc.LockInPhase);
+                Assert.Equal(EnPowerMode.ConstantResistance, dc.PowerMode);
                 Assert.True(dc.TemperatureFrameAverageEnabled);
                 Assert.True(dc.FrameAveragingDisabled);
                 Assert.Equal(7 * 9 * 2, dc.AveragingLength);
@@ -116,34 +118,30 @@ namespace uBolometerDLL.Tests
         }
 
         [Fact]
-        public void UpdateDetectorSettingsRestartsTheDetectorOnANewAreaOrMode()
+        public void UpdateDetectorSettingsRestartsTheDetectorOnAResizedOrMovedArea()
         {
             using (var card = new OpenCard())
             {
                 UBolometer b = card.Bolometer;
                 b.ReadProperties(out CardProperties _);
                 var raw = new ConcurrentQueue<FrameData>();
-                var averaged = new ConcurrentQueue<FrameData>();
                 b.RawFrameEvent += raw.Enqueue;
-                b.AveragedFrameEvent += averaged.Enqueue;
 
                 b.SetActiveArea(100, 60, 279, 179);
-                b.PowerMode = EnPowerMode.ConstantResistance;
                 b.UpdateDetectorSettings();
                 Assert.Equal(new ushort[] { 180, 120 }, new[] { b.GetActiveArea().Cols, b.GetActiveArea().Rows });
-                b.ProxyControlDataThreadReadFromTargetDevice((int)EnMicroRegs.PowerMode, out byte powerMode);
-                Assert.Equal((byte)EnPowerMode.ConstantResistance, powerMode);
                 OpenCard.WaitFor(() => raw.Any(f => f.Data.GetLength(0) == 120));
                 FrameData frame = raw.First(f => f.Data.GetLength(0) == 120);
-                Assert.Equal(120, frame.Data.GetLength(0));
                 Assert.Equal(180, frame.Data.GetLength(1));
                 Assert.Equal(100 + 60 + frame.FrameNumber, frame.Data[0, 0]);
 
-                b.OperatingMode = EnOperatingModes.AveragedRawFrames;
+                // the same size moved: frames start at detector (120, 80)
+                b.SetActiveArea(120, 80, 299, 199);
                 b.UpdateDetectorSettings();
-                OpenCard.WaitFor(() => averaged.Count > 0);
-                Assert.Equal(180, averaged.First().Data.GetLength(1));
-                Assert.Equal(EnErrorCodes.ErrWrongOperatingMode.ToString(), OpenCard.ErrorOf(() => b.ReadRawFrame(out FrameData _)));
+                Assert.Equal(new ushort[] { 120, 80 }, new[] { b.GetActiveArea().StartCol, b.GetActiveArea().StartRow });
+                frame = card.NextRawFrame();
+                Assert.Equal(180, frame.Data.GetLength(1));
+                Assert.Equal(120 + 80 + frame.FrameNumber, frame.Data[0, 0]);
             }
         }
 
@@ -238,6 +236,18 @@ namespace uBolometerDLL.Tests
                 Assert.Equal(5 * (10 + 5 + 20 + 7 + lf.FrameNumber), lf.Data[5, 7]);
                 Assert.Equal(5 * (30 + lfJson.FrameNumber), lfJson.Data[0, 0]);
                 Assert.Equal(EnErrorCodes.ErrWrongOperatingMode.ToString(), OpenCard.ErrorOf(() => b.ReadAveragedJsonFrame(out JsonFrameData _)));
+            }
+
+            // a new caller that only reads the properties gets the card's mode, area and detector
+            using (var card = new OpenCard(false))
+            {
+                var locked = new ConcurrentQueue<FrameData>();
+                card.Bolometer.LockedFrameEvent += locked.Enqueue;
+                card.Bolometer.ReadPropertiesWithoutGainOffset(out CardProperties cp);
+                OpenCard.WaitFor(() => locked.Any(f => f.Data.GetLength(1) == 180));
+                FrameData lf = locked.First(f => f.Data.GetLength(1) == 180);
+                Assert.Equal(5 * (10 + 5 + 20 + 7 + lf.FrameNumber), lf.Data[5, 7]);
+                Assert.Equal(cp.DetectorConfig.DetectorTempSet, lf.TemperatureStatus.Detector, 1);
             }
         }
 

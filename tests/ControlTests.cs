@@ -165,7 +165,9 @@ namespace uBolometerDLL.Tests
                     Thread.Sleep(500);
                     b.WatchdogPing();
                 }
-                Assert.Equal(resets, card.NextRawFrame().WatchdogCounter);
+                FrameData pinged = card.NextRawFrame();
+                Assert.Equal(resets, pinged.WatchdogCounter);
+                Assert.True(pinged.WatchdogEnabled);
 
                 OpenCard.WaitFor(() => card.NextRawFrame().WatchdogCounter == resets + 1, 4000);
                 Assert.Equal(EnErrorCodes.ErrNone, b.WatchdogEnable(false));

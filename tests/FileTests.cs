@@ -20,7 +20,7 @@ namespace uBolometerDLL.Tests
         private static string CsvOf(string folder, string name, int rows, int cols)
         {
             string path = Path.Combine(folder, name);
-            File.WriteAllLines(path, Enumerable.Range(0, rows).Select(r => string.Join(",", Enumerable.Range(0, cols).Select(c => (r * 0.25f - c).ToString(CultureInfo.InvariantCulture)))));
+            File.WriteAllLines(path, Enumerable.Range(0, rows).Select(r => string.Join(",", Enumerable.Range(0, cols).Select(c => (r * 0.25f - c / 7f).ToString("R", CultureInfo.InvariantCulture)))));
             return path;
         }
 
@@ -147,13 +147,14 @@ namespace uBolometerDLL.Tests
         [Fact]
         public void TheLabviewStorageFileArrivesWhileTheDetectorRunsInItsMode()
         {
-            byte[] storage = Enumerable.Range(0, 4000).Select(i => (byte)(i / 3)).ToArray();
+            byte[] storage = Enumerable.Range(0, 4001).Select(i => (byte)(i / 3)).ToArray();
             using (var card = new OpenCard())
             {
                 UBolometer b = card.Bolometer;
                 byte[] received = null;
                 b.LabviewStorageUpdatedEvent += data => received = data;
                 b.DownloadLabviewStorageFile(storage, out string _);
+                b.ReadPropertiesWithoutGainOffset(out CardProperties _);
 
                 b.OperatingMode = EnOperatingModes.LabviewStorageFile;
                 b.UpdateDetectorSettings();

@@ -20,8 +20,8 @@ namespace uBolometerDLL.Tests
 
         public readonly UBolometer Bolometer = new UBolometer(Serial);
 
-        private FrameData _lastFrame;
-        private int _frames;
+        // boxed, so that a reader never sees half of a frame that is being stored
+        private object _lastFrame;
 
         /// <summary>
         /// With readProperties the card first goes back to streaming raw frames of its whole area,
@@ -30,11 +30,7 @@ namespace uBolometerDLL.Tests
         public OpenCard(bool readProperties = true)
         {
             Bolometer.Initialise(Serial, out string _);
-            Bolometer.RawFrameEvent += frame =>
-            {
-                _lastFrame = frame;
-                Interlocked.Increment(ref _frames);
-            };
+            Bolometer.RawFrameEvent += frame => _lastFrame = frame;
             if (readProperties)
             {
                 Bolometer.ProxyControlDataWriteTargetDevice((int)EnFpgaRegs.OperatingMode, (byte)EnOperatingModes.RawFrame);
@@ -54,13 +50,15 @@ namespace uBolometerDLL.Tests
         }
 
         /// <summary>
-        /// The second raw frame from now, so one made after anything already on its way.
+        /// A raw frame made after this call: frame events may arrive out of order, so the frame
+        /// number the card will give next is read from its header first.
         /// </summary>
         public FrameData NextRawFrame()
         {
-            int start = _frames;
-            WaitFor(() => _frames >= start + 2);
-            return _lastFrame;
+            Bolometer.ProxyControlDataThreadReadFrameHeader(out byte[] header);
+            FrameData frame = default(FrameData);
+            WaitFor(() => _lastFrame is FrameData last && (byte)((frame = last).FrameNumber - header[10]) < 128);
+            return frame;
         }
 
         public static string ErrorOf(Action action)

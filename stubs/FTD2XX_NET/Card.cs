@@ -113,7 +113,7 @@ namespace FTD2XX_NET
         private const int MicroVersion = 0x0, MicroControl = 0xA, BoardTemp2 = 0x10, BoardTemp1 = 0x12, DetectorPcbTemp = 0x14,
             TecCurrent = 0x1E, TecVoltage = 0x20, TecTemperature = 0x26, IrModPower = 0x99, IrModFreq = 0x9D, IrModDuty = 0xA7,
             MicroBuild = 0xA9, ModSource = 0xC0, DetectorStatus = 0xC1, IrResistance = 0x15E, IrLivepower = 0x166,
-            PowerMode = 0x1F8, BootVersion = 0x209, IrModPowerOff = 0x213, IrResistanceOff = 0x227, IrLivepowerOff = 0x22F,
+            LabviewStorageLength = 0x1D2, PowerMode = 0x1F8, BootVersion = 0x209, IrModPowerOff = 0x213, IrResistanceOff = 0x227, IrLivepowerOff = 0x22F,
             SagnacCurrent = 0x270, SagnacTemperature = 0x274, SagnacVoltage = 0x276, MicroStatus = 0x2A2,
             SagnacSetpoint = 0x2AE, SagnacHeatLimit = 0x2B2, SagnacCoolLimit = 0x2B4, SagnacVoltLimit = 0x2B6,
             DetectorSetpoint = 0x2C2, UnderRange = 0x302, OverRange = 0x304, DetectorHwRev = 0x402, Esn = 0x403,
@@ -413,7 +413,7 @@ namespace FTD2XX_NET
         }
 
         // Brings the card up to date before it answers: the watchdog, the SCD actions, and the
-        // status words and live readings that follow from the rest of the state.
+        // status words, storage length and live readings that follow from the rest of the state.
         private static void Tick()
         {
             long now = Clock.ElapsedMilliseconds;
@@ -443,6 +443,7 @@ namespace FTD2XX_NET
             detector |= Files.ContainsKey(DarkFile) ? 0 : 0x0010u;
             detector |= Files.ContainsKey(StorageFile) ? 0 : 0x10000u;
             Put(DetectorStatus, detector, 4);
+            Put(LabviewStorageLength, Files.TryGetValue(StorageFile, out byte[] storage) ? storage.Length : 0, 4);
 
             PutFloat(IrLivepower, Get(IrModPower, 2));
             PutFloat(IrLivepowerOff, Get(IrModPowerOff, 2));
