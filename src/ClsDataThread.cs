@@ -255,7 +255,7 @@ namespace uBolometerDLL
                 DAC_MonSagnacVLim = BitConverter.ToSingle(rxData, 248),
                 
                 // ed1.6
-                VInFaultCount = BitConverter.ToUInt16(rxData, 441)
+                VInFaultCount = _headerLength == HeaderLength2048 ? BitConverter.ToUInt16(rxData, 441) : (ushort)0
             };
             f.ElectricalStatus = e;
 
@@ -316,7 +316,7 @@ namespace uBolometerDLL
 
                 float p68Temp = BitConverter.ToSingle(rxData, 451);
                 if (p68Temp > -25.0f && p68Temp < 80.0f)
-                    t.Detector = frameTemperature;
+                    t.Detector = p68Temp;
 
                 // v6.2.2                                                      
                 f.CRC32_GainCal = BitConverter.ToUInt32(rxData, 455);
@@ -565,7 +565,7 @@ namespace uBolometerDLL
                                 } 
 
                                 // the payload header has said we have a frame about to be transferred that's larger than the receive buffer
-                                if (checksum > _rxData.Length)
+                                if (checksum2 > _rxData.Length)
                                 {
                                     Console.Write(@"!");
                                     state = 0;
@@ -584,7 +584,7 @@ namespace uBolometerDLL
                                     {
                                         // We only want to copy as many bytes as are left in rxData, so that it's end is reached in the following copy).
 
-                                        var numBytesToCopy = (_rxData.Length - state - 1);
+                                        var numBytesToCopy = (_rxData.Length - state);
 
                                         Buffer.BlockCopy(packet, (int)i, _rxData, state, numBytesToCopy);
                                         state += numBytesToCopy;
@@ -854,6 +854,7 @@ namespace uBolometerDLL
             }
             catch (Exception )
             {
+                return EnErrorCodes.ErrFileError;
             }
 
             return EnErrorCodes.ErrNone;

@@ -20,7 +20,7 @@ namespace uBolometerDLL
         private readonly BackgroundWorker _logWriter;
         private StreamWriter _outFile;
         private readonly Queue<FrameData> _dataQueue;
-        private static string _logFolder = "";
+        private string _logFolder = "";
         private bool _writerDone;
         private int _framesLogged;
         private int _framesIn;
@@ -36,8 +36,7 @@ namespace uBolometerDLL
 
 
         /// <summary>
-        /// Starts the background writer immediately. The folder is held in a static field, so it is
-        /// shared by all instances.
+        /// Starts the background writer immediately. Each writer keeps its own folder.
         /// </summary>
         public ClsDataWriter(string folder, CardProperties cp, bool oneCycle, bool logBitmap, bool logColour, int offset, int scale, string filePrefix, int logDecimate)
         {
@@ -100,7 +99,11 @@ namespace uBolometerDLL
             {
                 if (_dataQueue != null && _dataQueue.Count > 0)
                 {
-                        var frame = _dataQueue.Dequeue();
+                        FrameData frame;
+                        lock (_dataQueue)
+                        {
+                            frame = _dataQueue.Dequeue();
+                        }
                         _decimateCounter++;
                         // Only every _decimate-th dequeued frame is written. With _decimate = 3,
                         // frames 3, 6, 9 and so on are written. A value of 0 or 1 writes every
@@ -212,7 +215,7 @@ namespace uBolometerDLL
                                                 d = idx * 257;
                                                 q = (v - d) / (float)257;
                                                 q *= m;
-                                                green = (ushort)(257 * ((ushort)q + rr));
+                                                green = (ushort)(257 * (q + rr));
                                             }
                                             else
                                             {
@@ -258,9 +261,10 @@ namespace uBolometerDLL
 
                                 if (!_logColour)
                                 {
-                                    // The grey buffer is copied as h * w * 6 contiguous bytes,
-                                    // with rows placed back to back.
-                                    Buffer.BlockCopy(bmap, 0, rgbValues, 0, h * w * 6);
+                                    // The grey buffer is copied one row of w * 6 bytes at a
+                                    // time, each row starting at its stride.
+                                    for (var j = 0; j < h; j++)
+                                        Buffer.BlockCopy(bmap, j * w * 6, rgbValues, j * bmpData.Stride, w * 6);
                                 }
 
                                 // Copy the RGB values back to the bitmap
@@ -275,6 +279,7 @@ namespace uBolometerDLL
                                 {
                                     Console.WriteLine(ex.Message);
                                 }
+                                btmp.Dispose();
                             }
                         }
                 }
@@ -306,7 +311,10 @@ namespace uBolometerDLL
             // ErrNone. A limit of 0 accepts every frame.
             if (!(_framesIn < _framesToLog) && _framesToLog != 0) return EnErrorCodes.ErrNone;
             _framesIn++;
-            _dataQueue.Enqueue(newFrame);
+            lock (_dataQueue)
+            {
+                _dataQueue.Enqueue(newFrame);
+            }
                 
             // Setting _stopLogging here makes every later call return early without enqueuing.
             if (_framesIn >= _framesToLog && _framesToLog > 0)
@@ -332,8 +340,9 @@ namespace uBolometerDLL
                 {
                     Console.Write(@" Queue left = " + _dataQueue.Count);
                     // Stop blocks until the worker has emptied the queue, so every accepted frame
-                    // is written before cancelling.
-                    while (_dataQueue.Count > 0)
+                    // is written before cancelling. A worker that has ended on an error, such as a
+                    // missing folder, leaves the rest of the queue unwritten.
+                    while (_dataQueue.Count > 0 && !_writerDone)
                     {
                         // wait for queue to finish on clean exit
                         Thread.Sleep(100);

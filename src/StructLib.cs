@@ -910,7 +910,7 @@ namespace uBolometerDLL
         public static implicit operator StAdcRawValues(uint[] v)
         {
             // A null array throws at v.Length. Only an array of exactly Len entries fills the
-            // named fields.
+            // named fields; any other length gives a default value whose aU32 is null.
             if (v.Length == Len)
             {
                 // aU32 refers to the caller's array rather than a copy. Later writes to that array
@@ -918,7 +918,7 @@ namespace uBolometerDLL
                 return new StAdcRawValues() { aU32 = v, ADC_I_ADC0 = v[0], ADC_I_BOARD_TEMP = v[1], ADC_I_BOARD_TEMP2 = v[2], ADC_I_DETECTOR_TEMP = v[3], ADC_I_ADC4 = v[4], ADC_I_ADC5 = v[5], ADC_I_ADC6 = v[6], ADC_I_ADC7 = v[7], ADC_CHOPPER_IDRV_SENSE = v[8], ADC_I_USB2FIBRE = v[9], ADC_TEC_HALFREF = v[10], ADC_TEMPSENSEMON = v[11], ADC_DIP_THERM_SENSE1 = v[12], ADC_DIP_THERM_SENSE2 = v[13], ADC_DIP_THERM_SENSE3 = v[14], ADC_SAG_DRV_TEMP = v[15], ADC_Emitter_SET_MON = v[16], ADC_Y1 = v[17], ADC_V_Emitter_Mon = v[18], ADC_Y3 = v[19], ADC_I_Emitter_Mon = v[20], ADC_Y5 = v[21], ADC_I_DETECTOR = v[22], ADC_THERM_SENSE = v[23], ADC_N5V = v[24], ADC_N6V = v[25], ADC_VIN = v[26], ADC_5V = v[27], ADC_3V3 = v[28], ADC_2V5 = v[29], ADC_1V5DDR = v[30], ADC_1V1 = v[31], ADC_DET_NV = v[32], ADC_DET_VA = v[33], ADC_DET_VB = v[34], ADC_DET_VC = v[35], ADC_BOARD_CURRENT = v[36], ADC_EXT_ITEC = v[37], ADC_EXT_VTEC = v[38], ADC_SAGNAC_SUPPLY = v[39], ADC_SAG_EXT_I_TEC = v[40], ADC_SAG_TEMPSENSEMON = v[41], ADC_SAG_THERMSENSEMON = v[42], ADC_SAG_EXT_V_TEC = v[43], ADC_SAG_TEC_HALFREF = v[44], ADC_E_Y5 = v[45], ADC_E_Y6 = v[46], ADC_E_Y7 = v[47], ADC_DAC_MON_IR_HIGH_SET = v[48], ADC_DAC_MON_IR_LOW_SET = v[49], ADC_DAC_MON_TEC_TEMP_SET = v[50], ADC_DAC_MON_TEC_TEMP_SET_COARSE = v[51], ADC_DAC_MON_SAGNAC_TEMP_SET = v[52], ADC_DAC_MON_SAGNAC_TEC_ILIMH = v[53], ADC_DAC_MON_SAGNAC_TEC_ILIMC = v[54], ADC_DAC_MON_SAGNAC_TEC_VLIM = v[55], ADC_G_Y0 = v[56], ADC_G_Y1 = v[57], ADC_G_Y2 = v[58], ADC_G_Y3 = v[59], ADC_G_Y4 = v[60], ADC_G_Y5 = v[61], ADC_G_Y6 = v[62], ADC_G_Y7 = v[63], ADC_DET_TEMP = v[64], ADC_DET_TEMP_AV = v[65] };
             }
             else
-                return (StAdcRawValues)((uint[])null);
+                return new StAdcRawValues();
         }
 
         /// <summary>

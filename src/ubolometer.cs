@@ -229,6 +229,9 @@ namespace uBolometerDLL
         #region IDisposable
         public void Dispose()
         {
+            // A caller's Dispose also shuts the card down. The finalizer does not: at process exit
+            // it would wait for a data thread that no longer runs.
+            Shutdown(out string _);
             Dispose(true);
             GC.SuppressFinalize(this);
         }
@@ -575,9 +578,8 @@ namespace uBolometerDLL
             _cardProperties.UsingQuanozoUsbIds = _controlObject.UsingQuanozoUsbIds;
             Console.WriteLine("FtdiDriverVersion = " + FtdiDriverVersion());
             Console.WriteLine("FtdiLibraryVersion = " + FtdiLibraryVersion());
-            // Every exception from here on is swallowed, and the method still returns ErrNone. A
-            // failed read leaves the remaining fields at their defaults or earlier values, and the
-            // caller cannot tell.
+            // An exception from here on, such as a disconnected card, ends the reads and returns
+            // ErrComms; the out value then holds the properties from before this call.
             try
             {
                 if (string.IsNullOrEmpty(_serialNumber))
@@ -788,7 +790,7 @@ namespace uBolometerDLL
             }
             catch (Exception)
             {  
-                
+                return EnErrorCodes.ErrComms;
             }
             cardProperties = _cardProperties;
             _dataObject?.SetDetectorConfig(ref _cardProperties.DetectorConfig);
@@ -1136,13 +1138,13 @@ namespace uBolometerDLL
 
                 uint averagingLength = value * emitterDutyCycle;
 
-                if(averagingLength > dram)
+                // The averaging length is stored as ushort, so a product above 65535 is refused
+                // as well.
+                if(averagingLength > dram || averagingLength > ushort.MaxValue)
                 {
                     throw new UbolException(EnErrorCodes.ErrGrabTimeExceedsStorage.ToString());
                 }
                 _cardProperties.DetectorConfig.GrabTime = value;
-                // The averaging length is stored as ushort, so a product above 65535 that still
-                // fits in storage is stored truncated to 16 bits.
                 _cardProperties.DetectorConfig.AveragingLength = (ushort)averagingLength;
             }
         }
@@ -1592,10 +1594,10 @@ namespace uBolometerDLL
             }
             set
             {
-                // Unlike the Sagnac setter, the cache is updated before the card read, so a failed
-                // read leaves the cache showing a value the card never received.
-                _cardProperties.DetectorConfig.DetectorTecEnabled = value;
+                // If the read fails the setter returns quietly and neither the card nor the cache
+                // changes.
                 if (_controlObject.ReadMicroControlReg(out uint temp) != 0) return;
+                _cardProperties.DetectorConfig.DetectorTecEnabled = value;
 
                 if (value)
                 {
@@ -2369,7 +2371,7 @@ namespace uBolometerDLL
                 string[] allLines = File.ReadAllText(filename).Replace("\r", "").Split('\n');
 
                 // At most 1,000,000 samples are read. A longer file throws, and that is caught
-                // below into errMsg.
+                // below into errMsg and ErrFileError.
                 short[] aw = new short[1000000];
                 int waveForms = 0;
                 
@@ -2380,7 +2382,7 @@ namespace uBolometerDLL
                         short s = short.Parse(t);
                         aw[waveForms++] = s;
                     }
-                    catch (System.Exception)
+                    catch (System.Exception e) when (!(e is IndexOutOfRangeException))
                     {
                         break;
                     }
@@ -2408,13 +2410,14 @@ namespace uBolometerDLL
                     // Samples are copied as raw bytes, 2 per sample, in the machine's byte order.
                     Buffer.BlockCopy(aw, 0, byteArray, 0, waveForms * 2);
 
-                    _controlObject.DownloadFile("1:/waveform.bin", byteArray, out errMsg);
+                    return _controlObject.DownloadFile("1:/waveform.bin", byteArray, out errMsg);
                 }
 
             }
             catch (System.Exception ex)
             {
                 errMsg = ex.Message;
+                return EnErrorCodes.ErrFileError;
             }
 
             return EnErrorCodes.ErrNone;
@@ -2840,7 +2843,7 @@ namespace uBolometerDLL
 
             while (grabTime.ElapsedMilliseconds < 5000)
             {
-                // Stage 2 starts on the first new locked frame. The timer is reset, so stage 3 has
+                // Stage 2 starts on the first new locked frame. The timer restarts, so stage 3 has
                 // its own 5 s to see a further frame.
                 if (!stage2Started && _latestAveragedLockedFrame.FrameNumber != frameNumberA)
                 {
@@ -2851,7 +2854,7 @@ namespace uBolometerDLL
 
                     stage2Started = true;
 
-                    grabTime.Reset();
+                    grabTime.Restart();
                 }
 
                 if (stage2Started && _latestAveragedLockedFrame.FrameNumber != frameNumberB)
@@ -2877,7 +2880,7 @@ namespace uBolometerDLL
                 // interesting discovery - when the onecycle option is false, all the frames are dropped until the status reg is checked
                 StartDetector(EnOperatingModes.RawCapture, EnStartModes.Continuous);
 
-                grabTime.Reset();
+                grabTime.Restart();
 
                 // The raw capture gets up to 20 s. Progress is the percentage of frames logged,
                 // and 0 is sent when the wait ends.

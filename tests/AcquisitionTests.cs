@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using uBolometerDLL;
 using Xunit;
 
@@ -36,6 +37,9 @@ namespace uBolometerDLL.Tests
                 Assert.Equal(new uint[] { 0x05251000, 0x05251001, 0x05251002, 0x05251003 }, dc.Esn);
                 Assert.Equal(0x00D1B0E5u, dc.DipProbeEsn);
                 Assert.True(dc.DetectorStatus.FlashFound);
+
+                card.Bolometer.Shutdown(out string _);
+                Assert.Equal(EnErrorCodes.ErrComms, card.Bolometer.ReadPropertiesWithoutGainOffset(out cp));
             }
         }
 
@@ -297,6 +301,11 @@ namespace uBolometerDLL.Tests
                 Assert.Equal(EnErrorCodes.ErrAlreadyLogging, b.StartLogging(folder, false, false, false, 0, 1, "Run_", 1));
                 OpenCard.WaitFor(() => b.FramesLogged >= 3);
                 Assert.Equal(EnErrorCodes.ErrNone, b.StopLogging());
+
+                // a writer that cannot write ends, and StopLogging still returns
+                b.StartLogging(Path.Combine(folder, "missing"), false, false, false, 0, 1, "", 1);
+                OpenCard.WaitFor(() => b.FramesPending > 1);
+                Assert.True(Task.Run(() => b.StopLogging()).Wait(3000));
             }
 
             // every second frame is written, numbered from 1
@@ -370,6 +379,12 @@ namespace uBolometerDLL.Tests
                 b.ProgressUpdate += progress.Enqueue;
 
                 Assert.Equal(EnErrorCodes.ErrNone, b.GrabCompleteLockinCycle(folder));
+
+                // 500 raw frames take 25 s, longer than the 20 s the raw capture is given
+                b.SetActiveArea(0, 0, 159, 79);
+                b.GrabTime = 250;
+                b.UpdateDetectorSettings();
+                Assert.Equal(EnErrorCodes.ErrFailedToGrabLockedFrameBuffer.ToString(), OpenCard.ErrorOf(() => b.GrabCompleteLockinCycle(OpenCard.TempFolder())));
             }
 
             Assert.NotEmpty(Directory.GetFiles(folder, "Locked_Frame_*.csv"));

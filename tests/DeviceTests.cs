@@ -28,7 +28,10 @@ namespace uBolometerDLL.Tests
             Assert.Equal(EnErrorCodes.ErrUnitDisconnected.ToString(), OpenCard.ErrorOf(() => bolometer.Initialised()));
             bolometer.Dispose();
 
-            // the ports are free again for another caller
+            // the ports are free again for another caller, and Dispose alone frees them too
+            var first = new OpenCard();
+            Assert.True(first.Bolometer.Initialised());
+            first.Bolometer.Dispose();
             using (var card = new OpenCard())
             {
                 Assert.True(card.Bolometer.Initialised());

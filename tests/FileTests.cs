@@ -117,6 +117,9 @@ namespace uBolometerDLL.Tests
                 Assert.Equal(EnErrorCodes.ErrNoFile, b.DownloadLabviewStorageFile(missing, out string _));
                 Assert.Equal(EnErrorCodes.ErrNoFile, b.DownloadFpgaFirmware(missing, out string _, false));
                 Assert.Equal(EnErrorCodes.ErrNoFile.ToString(), OpenCard.ErrorOf(() => b.DownloadArbitraryWaveform(missing, out string _)));
+                string longWaveform = Path.Combine(folder, "long.txt");
+                File.WriteAllLines(longWaveform, Enumerable.Repeat("1", 1000001));
+                Assert.Equal(EnErrorCodes.ErrFileError, b.DownloadArbitraryWaveform(longWaveform, out string _));
             }
         }
 

@@ -31,7 +31,8 @@
 //     its number is used. Raw, averaged and raw capture pixels are row + column + frame number
 //     (detector coordinates); locked-in pixels are the pair (3 x that, 4 x that), whose magnitude
 //     is 5 x that.
-//   The detector temperature in a frame is the TEC set point, as this detector's 24-bit reading.
+//   The detector temperature in a frame is the TEC set point, as this detector's 24-bit reading
+//     and as the probe's float reading at 451.
 //   The watchdog, once enabled, resets the micro if it is not pinged for 2 s. An SCD action
 //   runs for 300 ms.
 using System;
@@ -551,6 +552,7 @@ namespace FTD2XX_NET
             Copy(h, 32, DetectorPcbTemp, 2);
             Copy(h, 34, DetectorSetpoint, 4);
             Copy(h, 174, DetectorSetpoint, 4);
+            Copy(h, 451, DetectorSetpoint, 4);
             Copy(h, 80, SagnacSetpoint, 4);
             Copy(h, 84, SagnacSetpoint, 4);
             Copy(h, 88, IrLivepower, 4);
