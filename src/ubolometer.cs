@@ -290,11 +290,11 @@ namespace uBolometerDLL
         {
             ushort rxBuffer;
 
-            _controlObject.ReadFromCard(100010, out rxBuffer);
+            _controlObject.ReadFromCard((int)EnFpgaRegs.ControlL, out rxBuffer);
             // Clears bits 5 and 6, the two start bits set by StartDetector, and keeps every other
             // bit in register 100010.
             rxBuffer = (ushort)(rxBuffer & ~(1 << 5 | 1 << 6));
-            _controlObject.WriteToCard(100010, rxBuffer);    // stop detector
+            _controlObject.WriteToCard((int)EnFpgaRegs.ControlL, rxBuffer);    // stop detector
         }
 
         private void StartDetector(EnOperatingModes mode, EnStartModes autoSingle)
@@ -302,11 +302,11 @@ namespace uBolometerDLL
 
             // The mode is written before the start bits, so the detector starts in the mode
             // requested.
-            _controlObject.WriteToCard(100258, (byte)mode);
+            _controlObject.WriteToCard((int)EnFpgaRegs.OperatingMode, (byte)mode);
 
             ushort rxBuffer;
 
-            _controlObject.ReadFromCard(100010, out rxBuffer);
+            _controlObject.ReadFromCard((int)EnFpgaRegs.ControlL, out rxBuffer);
 
             if (autoSingle == EnStartModes.Continuous)
             {
@@ -319,9 +319,9 @@ namespace uBolometerDLL
                 rxBuffer |= 32;
             }
 
-            _controlObject.WriteToCard(100010, rxBuffer);    // start detector in specified operating mode
+            _controlObject.WriteToCard((int)EnFpgaRegs.ControlL, rxBuffer);    // start detector in specified operating mode
 
-            _controlObject.ReadFromCard(100010, out rxBuffer);
+            _controlObject.ReadFromCard((int)EnFpgaRegs.ControlL, out rxBuffer);
 
         }
 
@@ -329,7 +329,7 @@ namespace uBolometerDLL
         {
             ushort rxBuffer;
 
-            _controlObject.ReadFromCard(100010, out rxBuffer);
+            _controlObject.ReadFromCard((int)EnFpgaRegs.ControlL, out rxBuffer);
 
             // The first test is implied by the second, so the result is true whenever bit 5 is
             // set, in both single and continuous mode.
@@ -611,7 +611,7 @@ namespace uBolometerDLL
                 // loop.
                 ushort i = 0;
                 do {
-                    _controlObject.ReadFromCard(100256, out byte dectype);
+                    _controlObject.ReadFromCard((int)EnFpgaRegs.Detectortype, out byte dectype);
                     try
                     {
                         myEnumVariable = (EnDetectorTypes)Enum.Parse(typeof(EnDetectorTypes), Enum.GetName(typeof(EnDetectorTypes), dectype) ?? throw new InvalidOperationException());
@@ -627,10 +627,10 @@ namespace uBolometerDLL
                 // Placeholder only; it is replaced from register 100136 (divider × 1000 Hz) on the
                 // next two lines.
                 _cardProperties.DetectorConfig.PixelClockRateHz = 10000000;
-                _controlObject.ReadFromCard(100136, out i);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.PixelClockKhz, out i);
                 _cardProperties.DetectorConfig.PixelClockRateHz = i * 1000u;
 
-                _controlObject.ReadFromCard(100068, out i);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.ExpTime, out i);
                 // Reverse of the conversion in UpdateDetectorSettings: clocks / rate gives
                 // seconds, and dividing by 1e-6 gives microseconds. For example, 1000 clocks at 10
                 // MHz gives 100 us. The result is truncated to a whole microsecond.
@@ -639,7 +639,7 @@ namespace uBolometerDLL
                 _cardProperties.DetectorConfig.ExposureTime = (uint)exposureTime;
 
                 EnOperatingModes operatingMode = EnOperatingModes.RawFrame;
-                _controlObject.ReadFromCard(100258, out byte opmode);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.OperatingMode, out byte opmode);
                 try
                 {
                     operatingMode = (EnOperatingModes)Enum.Parse(typeof(EnOperatingModes), Enum.GetName(typeof(EnOperatingModes), opmode) ?? throw new InvalidOperationException());
@@ -649,45 +649,45 @@ namespace uBolometerDLL
                     
                 }
                 _cardProperties.DetectorConfig.OperatingMode = operatingMode;
-                _controlObject.ReadFromCard(100116, out i);
-                _controlObject.ReadFromCard(100120, out ushort j);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.MaxCols, out i);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.MaxRows, out ushort j);
                 _cardProperties.DetectorConfig.MaxArea = new MinMaxDetectorArea(i, j, _cardProperties.DetectorConfig.PixelClockRateHz, _cardProperties.DetectorConfig.DetectorType);
                 _cardProperties.DetectorConfig.MinArea = new MinMaxDetectorArea(0, 0, _cardProperties.DetectorConfig.PixelClockRateHz, _cardProperties.DetectorConfig.DetectorType);
                 // Default storage size. It is replaced only when the card reports more than 1 MiB,
                 // so a zero or small reading keeps 0x29A00000 (698,351,616 bytes).
                 _cardProperties.DetectorConfig.DramStorageSize = 0x29A00000;
 
-                _controlObject.ReadFromCard(100128, out uint dramsize);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.RamSize, out uint dramsize);
                 if(dramsize > (1024*1024))
                     _cardProperties.DetectorConfig.DramStorageSize = dramsize;
 
 
-                _controlObject.ReadFromCard(502, out i);
+                _controlObject.ReadFromCard((int)EnMicroRegs.LockInPhaseAngle, out i);
                 _cardProperties.DetectorConfig.LockInPhase = i;
-                _controlObject.ReadFromCard(100020, out i);
-                _controlObject.ReadFromCard(100024, out j);
-                _controlObject.ReadFromCard(100028, out ushort k);
-                _controlObject.ReadFromCard(100032, out ushort m);
-                _controlObject.ReadFromCard(100608, out byte irleds);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.ActiveAreaStartCol, out i);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.ActiveAreaEndCol, out j);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.ActiveAreaStartRow, out ushort k);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.ActiveAreaEndRow, out ushort m);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.ModClkTimer, out byte irleds);
                 // The argument order here is start column, start row, end column, end row, while
                 // the reads above are 100020, 100024, 100028, 100032. This matches the write order
                 // in UpdateDetectorSettings: start column, end column, start row, end row.
                 _cardProperties.DetectorConfig.ActiveArea = new DetectorArea(i, k, j, m, _cardProperties.DetectorConfig.PixelClockRateHz, _cardProperties.DetectorConfig.DetectorType, _cardProperties.DetectorConfig.ExposureTime);
-                _controlObject.ReadFromCard(100060, out dramsize);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.GrabTime, out dramsize);
                 _cardProperties.DetectorConfig.GrabTime = dramsize;
-                _controlObject.ReadFromCard(504, out irleds);
+                _controlObject.ReadFromCard((int)EnMicroRegs.PowerMode, out irleds);
                 _cardProperties.DetectorConfig.PowerMode = (EnPowerMode)irleds;
 
                 StModSetting setting = new StModSetting();
-                _controlObject.ReadFromCard(153, out setting.SetOnPowerMw);
-                _controlObject.ReadFromCard(531, out setting.SetOffPowerMw);
+                _controlObject.ReadFromCard((int)EnMicroRegs.IrModPower, out setting.SetOnPowerMw);
+                _controlObject.ReadFromCard((int)EnMicroRegs.IrModPowerOff, out setting.SetOffPowerMw);
       
                 _cardProperties.DetectorConfig.EmitterSettings = setting;
-                _controlObject.ReadFromCard(157, out _cardProperties.DetectorConfig.EmitterFrequency);
-                _controlObject.ReadFromCard(167, out _cardProperties.DetectorConfig.EmitterDutyCycle);
-                _controlObject.ReadFromCard(100046, out byte dutyCyclePercentage);
+                _controlObject.ReadFromCard((int)EnMicroRegs.IrModFreq, out _cardProperties.DetectorConfig.EmitterFrequency);
+                _controlObject.ReadFromCard((int)EnMicroRegs.IrModDuty, out _cardProperties.DetectorConfig.EmitterDutyCycle);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.IrModDutyL, out byte dutyCyclePercentage);
                 _cardProperties.DetectorConfig.EmitterDutyCyclePercentage = dutyCyclePercentage;
-                _controlObject.ReadFromCard(192, out byte modsource);
+                _controlObject.ReadFromCard((int)EnMicroRegs.FpgaModulationSource, out byte modsource);
                 _cardProperties.DetectorConfig.ModulationSource = EnModSource.Off;
                 switch (modsource)
                 {
@@ -715,7 +715,7 @@ namespace uBolometerDLL
                     throw new UbolException(EnErrorCodes.ErrComms.ToString());
                 }
 
-                if (_controlObject.ReadFromCard(521, out ushort bootver) == 0)
+                if (_controlObject.ReadFromCard((int)EnMicroRegs.BootVersion, out ushort bootver) == 0)
                 {
                     _cardProperties.BootVersion = bootver;
                 }
@@ -749,7 +749,7 @@ namespace uBolometerDLL
                 _cardProperties.DetectorConfig.FrameAveragingDisabled = mcr.FrameAvDisable;
                 _cardProperties.DetectorConfig.TemperatureFrameAverageEnabled = mcr.TempFrameAvEnable;
 
-                _controlObject.ReadFromCard(100010, out microControlReg);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.ControlL, out microControlReg);
 
                 _cardProperties.DetectorConfig.ChopperEnabled = (microControlReg & (0x100)) != 0;
 
@@ -768,7 +768,7 @@ namespace uBolometerDLL
                 _cardProperties.DetectorConfig.OverRangePixelThreshold = OverRangePixelThreshold;
 
 
-                _controlObject.ReadFromCard(1026, out irleds);
+                _controlObject.ReadFromCard((int)EnMicroRegs.DetectorHwRev, out irleds);
                 _cardProperties.DetectorConfig.HwRev = irleds;
 
                 // The array is created only once, and later calls reuse it, overwriting all four
@@ -779,11 +779,11 @@ namespace uBolometerDLL
                 }
 
 
-                _controlObject.ReadFromCard(1027, out _cardProperties.DetectorConfig.Esn[0]);
-                _controlObject.ReadFromCard(1031, out _cardProperties.DetectorConfig.Esn[1]);
-                _controlObject.ReadFromCard(1035, out _cardProperties.DetectorConfig.Esn[2]);
-                _controlObject.ReadFromCard(1039, out _cardProperties.DetectorConfig.Esn[3]);
-                _controlObject.ReadFromCard(1063, out uint dipEsn);
+                _controlObject.ReadFromCard((int)EnMicroRegs.DetectorEsn0, out _cardProperties.DetectorConfig.Esn[0]);
+                _controlObject.ReadFromCard((int)EnMicroRegs.DetectorEsn1, out _cardProperties.DetectorConfig.Esn[1]);
+                _controlObject.ReadFromCard((int)EnMicroRegs.DetectorEsn2, out _cardProperties.DetectorConfig.Esn[2]);
+                _controlObject.ReadFromCard((int)EnMicroRegs.DetectorEsn3, out _cardProperties.DetectorConfig.Esn[3]);
+                _controlObject.ReadFromCard((int)EnMicroRegs.DipProbeEsn, out uint dipEsn);
                 _cardProperties.DetectorConfig.DipProbeEsn = dipEsn;
                 _controlObject.ReadFromCard((int)EnMicroRegs.LabviewStorageLength, out uint labviewStorageLength);
                 _dataObject.LabviewStorageLength = labviewStorageLength;
@@ -807,7 +807,7 @@ namespace uBolometerDLL
                 // The FPGA control word and the mode are saved before anything is changed, so the
                 // detector can be put back the way it was after the calibration grabs.
                 _controlObject.ReadFpgaControlReg(out ushort fpgaControlReg);
-                _controlObject.ReadFromCard(100258, out byte opmode);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.OperatingMode, out byte opmode);
 
                 _cardProperties.DetectorConfig.DarkCal = null;
                 _cardProperties.DetectorConfig.GainCal = null;
@@ -830,7 +830,7 @@ namespace uBolometerDLL
                     int grabTries = 0;
                     if (!ds.DarkCalInvalid)
                     {
-                        _controlObject.WriteToCard(100258, 0xff);    // operating mode = none
+                        _controlObject.WriteToCard((int)EnFpgaRegs.OperatingMode, 0xff);    // operating mode = none
 
                         // Each try waits up to 20 × 50 ms = 1 s for DataProgress to fill DarkCal,
                         // and there are at most two tries. Setting grabTries to 6 makes the while
@@ -840,7 +840,7 @@ namespace uBolometerDLL
                         {
                             StopDetector();
                             Thread.Sleep(50); // give it time to kill itself!
-                            _controlObject.WriteToCard(100258, 0xff);    // operating mode = none
+                            _controlObject.WriteToCard((int)EnFpgaRegs.OperatingMode, 0xff);    // operating mode = none
                             // Mode 0xff is written before the start so the card is idle when
                             // DarkCalData is requested in single-shot mode.
                             StartDetector(EnOperatingModes.DarkCalData, EnStartModes.Single);
@@ -861,7 +861,7 @@ namespace uBolometerDLL
 
                     if (!ds.GainCalInvalid)
                     {
-                        _controlObject.WriteToCard(100258, 0xff);    // operating mode = none
+                        _controlObject.WriteToCard((int)EnFpgaRegs.OperatingMode, 0xff);    // operating mode = none
                         grabTries = 0;
 
                         // Same two-try, 1 s-per-try pattern as the dark grab. GainCal is cleared
@@ -872,7 +872,7 @@ namespace uBolometerDLL
                             _cardProperties.DetectorConfig.GainCal = null;  //  dont need to stop the detector here as this will be dont in the do loop
                             StopDetector();
                         
-                            _controlObject.WriteToCard(100258, 0xff);    // operating mode = none
+                            _controlObject.WriteToCard((int)EnFpgaRegs.OperatingMode, 0xff);    // operating mode = none
 
                             StartDetector(EnOperatingModes.GainCalData, EnStartModes.Single);
 
@@ -892,9 +892,9 @@ namespace uBolometerDLL
                     
                     // Restores the mode and FPGA control word saved at the start of this method,
                     // so the detector resumes in the state it was in before the grabs.
-                    _controlObject.WriteToCard(100258, opmode);
+                    _controlObject.WriteToCard((int)EnFpgaRegs.OperatingMode, opmode);
 
-                    _controlObject.WriteToCard(100010, fpgaControlReg);                // restart the detector
+                    _controlObject.WriteToCard((int)EnFpgaRegs.ControlL, fpgaControlReg);                // restart the detector
 
                 }
 
@@ -989,13 +989,13 @@ namespace uBolometerDLL
             sc += _controlObject.ReadMicroControlReg(out uint microControlReg);
             myTc.Status |= ((microControlReg & 1)>0) ? (byte)EnTecStatus.Disabled : (byte)0;
 
-            sc += _controlObject.ReadFromCard(30, out ushort res);
+            sc += _controlObject.ReadFromCard((int)EnMicroRegs.AdcTecI, out ushort res);
             myTc.TecCurrent = res;
 
-            sc += _controlObject.ReadFromCard(32, out res);
+            sc += _controlObject.ReadFromCard((int)EnMicroRegs.AdcTecV, out res);
             myTc.TecVoltage = res;
 
-            sc += _controlObject.ReadFromCard(38, out res);
+            sc += _controlObject.ReadFromCard((int)EnMicroRegs.AdcThermSense, out res);
             myTc.Temperature = res;
 
             tc = myTc;
@@ -1018,16 +1018,16 @@ namespace uBolometerDLL
             sc += _controlObject.ReadMicroControlReg(out uint microControlReg);
             myTc.Status |= ((microControlReg & 8)>0) ? (byte)EnTecStatus.Disabled : (byte)0;
 
-            sc += _controlObject.ReadFromCard(624, out ushort res);
+            sc += _controlObject.ReadFromCard((int)EnMicroRegs.SagnacExtITec, out ushort res);
             myTc.TecCurrent = res;
 
-            sc += _controlObject.ReadFromCard(630, out res);
+            sc += _controlObject.ReadFromCard((int)EnMicroRegs.SagnacExtVTec, out res);
             myTc.TecVoltage = res;
 
-            sc += _controlObject.ReadFromCard(628, out res);
+            sc += _controlObject.ReadFromCard((int)EnMicroRegs.SagnacThermsensemon, out res);
             myTc.Temperature = res;
 
-            sc += _controlObject.ReadFromCard(628, out res);
+            sc += _controlObject.ReadFromCard((int)EnMicroRegs.SagnacThermsensemon, out res);
             myTc.Temperature = res;
 
             tc = myTc;
@@ -1358,7 +1358,7 @@ namespace uBolometerDLL
         {
             get
             {
-                if (_controlObject.ReadFromCard(772, out short res) == 0)
+                if (_controlObject.ReadFromCard((int)EnMicroRegs.OverRangePixelThreshold, out short res) == 0)
                 {
                     _cardProperties.DetectorConfig.OverRangePixelThreshold = res;
                 }
@@ -1375,7 +1375,7 @@ namespace uBolometerDLL
                     throw new UbolException(EnErrorCodes.ErrInvalidThreshold.ToString());
                 }
 
-                if (_controlObject.WriteToCard(772, value) != 0)
+                if (_controlObject.WriteToCard((int)EnMicroRegs.OverRangePixelThreshold, value) != 0)
                 {
                     throw new UbolException(EnErrorCodes.ErrComms.ToString());
                 }
@@ -1388,7 +1388,7 @@ namespace uBolometerDLL
         {
             get
             {
-                if (_controlObject.ReadFromCard(770, out short res) == 0)
+                if (_controlObject.ReadFromCard((int)EnMicroRegs.UnderRangePixelThreshold, out short res) == 0)
                 {
                     _cardProperties.DetectorConfig.UnderRangePixelThreshold = res;
                 }
@@ -1402,7 +1402,7 @@ namespace uBolometerDLL
                     throw new UbolException(EnErrorCodes.ErrInvalidThreshold.ToString());
                 }
 
-                if (_controlObject.WriteToCard(770, value) != 0)
+                if (_controlObject.WriteToCard((int)EnMicroRegs.UnderRangePixelThreshold, value) != 0)
                 {
                     throw new UbolException(EnErrorCodes.ErrComms.ToString());
                 }
@@ -1415,7 +1415,7 @@ namespace uBolometerDLL
         {
             get
             {
-                if (_controlObject.ReadFromCard(706, out float res) == 0)
+                if (_controlObject.ReadFromCard((int)EnMicroRegs.DetectorTempSetpoint, out float res) == 0)
                 {
                     _cardProperties.DetectorConfig.DetectorTempSet = res;
                 }
@@ -1430,7 +1430,7 @@ namespace uBolometerDLL
                     throw new UbolException(EnErrorCodes.ErrInvalidDetectorSetpoint.ToString());
                 }
 
-                if (_controlObject.WriteToCard(706, value) != 0)
+                if (_controlObject.WriteToCard((int)EnMicroRegs.DetectorTempSetpoint, value) != 0)
                 {
                     throw new UbolException(EnErrorCodes.ErrComms.ToString());
                 }
@@ -1443,7 +1443,7 @@ namespace uBolometerDLL
         {
             get
             {
-                if (_controlObject.ReadFromCard(686, out float res) == 0)
+                if (_controlObject.ReadFromCard((int)EnMicroRegs.SagnacTempSetpoint, out float res) == 0)
                 {
                     _cardProperties.DetectorConfig.SagnacTempSet = res;
                 }
@@ -1457,7 +1457,7 @@ namespace uBolometerDLL
                     throw new UbolException(EnErrorCodes.ErrInvalidSagnacSetpoint.ToString());
                 }
 
-                if (_controlObject.WriteToCard(686, value) != 0)
+                if (_controlObject.WriteToCard((int)EnMicroRegs.SagnacTempSetpoint, value) != 0)
                 {
                     throw new UbolException(EnErrorCodes.ErrComms.ToString());
                 }
@@ -1470,7 +1470,7 @@ namespace uBolometerDLL
         {
             get
             {
-                if (_controlObject.ReadFromCard(690, out ushort res) == 0)
+                if (_controlObject.ReadFromCard((int)EnMicroRegs.SagnacHeatILimit, out ushort res) == 0)
                 {
                     _cardProperties.DetectorConfig.SagnacHeatLimit = res;
                 }
@@ -1484,7 +1484,7 @@ namespace uBolometerDLL
                     throw new UbolException(EnErrorCodes.ErrInvalidSagnacHeatLimit.ToString());
                 }
 
-                if (_controlObject.WriteToCard(690, value) != 0)
+                if (_controlObject.WriteToCard((int)EnMicroRegs.SagnacHeatILimit, value) != 0)
                 {
                     throw new UbolException(EnErrorCodes.ErrComms.ToString());
                 }
@@ -1497,7 +1497,7 @@ namespace uBolometerDLL
         {
             get
             {
-                if (_controlObject.ReadFromCard(694, out ushort res) == 0)
+                if (_controlObject.ReadFromCard((int)EnMicroRegs.SagnacVLimit, out ushort res) == 0)
                 {
                     _cardProperties.DetectorConfig.SagnacVoltLimit = res;
                 }
@@ -1511,7 +1511,7 @@ namespace uBolometerDLL
                     throw new UbolException(EnErrorCodes.ErrInvalidSagnacVoltageLimit.ToString());
                 }
 
-                if (_controlObject.WriteToCard(694, value) != 0)
+                if (_controlObject.WriteToCard((int)EnMicroRegs.SagnacVLimit, value) != 0)
                 {
                     throw new UbolException(EnErrorCodes.ErrComms.ToString());
                 }
@@ -1524,7 +1524,7 @@ namespace uBolometerDLL
         {
             get
             {
-                if (_controlObject.ReadFromCard(692, out ushort res) == 0)
+                if (_controlObject.ReadFromCard((int)EnMicroRegs.SagnacCoolILimit, out ushort res) == 0)
                 {
                     _cardProperties.DetectorConfig.SagnacCoolLimit = res;
                 }
@@ -1538,7 +1538,7 @@ namespace uBolometerDLL
                     throw new UbolException(EnErrorCodes.ErrInvalidSagnacCoolLimit.ToString());
                 }
 
-                if (_controlObject.WriteToCard(692, value) != 0)
+                if (_controlObject.WriteToCard((int)EnMicroRegs.SagnacCoolILimit, value) != 0)
                 {
                     throw new UbolException(EnErrorCodes.ErrComms.ToString());
                 }
@@ -1662,10 +1662,10 @@ namespace uBolometerDLL
 
                     if (_currentArea.Rows != _cardProperties.DetectorConfig.ActiveArea.Rows || _currentArea.Cols != _cardProperties.DetectorConfig.ActiveArea.Cols || _currentArea.StartCol != _cardProperties.DetectorConfig.ActiveArea.StartCol || _currentArea.StartRow != _cardProperties.DetectorConfig.ActiveArea.StartRow)
                     {
-                        _controlObject.WriteToCard(100020, _cardProperties.DetectorConfig.ActiveArea.StartCol);
-                        _controlObject.WriteToCard(100024, _cardProperties.DetectorConfig.ActiveArea.EndCol);
-                        _controlObject.WriteToCard(100028, _cardProperties.DetectorConfig.ActiveArea.StartRow);
-                        _controlObject.WriteToCard(100032, _cardProperties.DetectorConfig.ActiveArea.EndRow);
+                        _controlObject.WriteToCard((int)EnFpgaRegs.ActiveAreaStartCol, _cardProperties.DetectorConfig.ActiveArea.StartCol);
+                        _controlObject.WriteToCard((int)EnFpgaRegs.ActiveAreaEndCol, _cardProperties.DetectorConfig.ActiveArea.EndCol);
+                        _controlObject.WriteToCard((int)EnFpgaRegs.ActiveAreaStartRow, _cardProperties.DetectorConfig.ActiveArea.StartRow);
+                        _controlObject.WriteToCard((int)EnFpgaRegs.ActiveAreaEndRow, _cardProperties.DetectorConfig.ActiveArea.EndRow);
                         areaChanged = true;
                         _currentArea = _cardProperties.DetectorConfig.ActiveArea;
                     }
@@ -1698,23 +1698,23 @@ namespace uBolometerDLL
                 // version stays at 0 and the old address is used.
                 if (_cardProperties.MicroFwVersion < 1536)
                 {
-                    _controlObject.WriteToCard(100040, modsource);
+                    _controlObject.WriteToCard((int)EnFpgaRegs.ModSources, modsource);
                 }
                 else
                 {
-                    _controlObject.WriteToCard(192, modsource);
+                    _controlObject.WriteToCard((int)EnMicroRegs.FpgaModulationSource, modsource);
                 }
 
-                _controlObject.WriteToCard(157, _cardProperties.DetectorConfig.EmitterFrequency);
-                _controlObject.WriteToCard(167, _cardProperties.DetectorConfig.EmitterDutyCycle);
-                _controlObject.WriteToCard(100060, _cardProperties.DetectorConfig.GrabTime);
-                _controlObject.WriteToCard(153, _cardProperties.DetectorConfig.EmitterSettings.SetOnPowerMw);
-                _controlObject.WriteToCard(531, _cardProperties.DetectorConfig.EmitterSettings.SetOffPowerMw);
+                _controlObject.WriteToCard((int)EnMicroRegs.IrModFreq, _cardProperties.DetectorConfig.EmitterFrequency);
+                _controlObject.WriteToCard((int)EnMicroRegs.IrModDuty, _cardProperties.DetectorConfig.EmitterDutyCycle);
+                _controlObject.WriteToCard((int)EnFpgaRegs.GrabTime, _cardProperties.DetectorConfig.GrabTime);
+                _controlObject.WriteToCard((int)EnMicroRegs.IrModPower, _cardProperties.DetectorConfig.EmitterSettings.SetOnPowerMw);
+                _controlObject.WriteToCard((int)EnMicroRegs.IrModPowerOff, _cardProperties.DetectorConfig.EmitterSettings.SetOffPowerMw);
       
                 // The 10 MHz default is overwritten on the next line by divider × 1000, so the
                 // rate always comes from register 100136.
                 _cardProperties.DetectorConfig.PixelClockRateHz = 10000000;
-                _controlObject.ReadFromCard(100136, out ushort miscdiv);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.PixelClockKhz, out ushort miscdiv);
                 _cardProperties.DetectorConfig.PixelClockRateHz = miscdiv * 1000u;
                 // The cached exposure is in microseconds and the card register is in pixel clocks.
                 // For example, a divider of 10000 gives 10,000,000 Hz, and 100 us × 10 MHz = 1000
@@ -1722,14 +1722,14 @@ namespace uBolometerDLL
                 // truncated to 16 bits.
                 double exposureTime = _cardProperties.DetectorConfig.ExposureTime * (1.0 / 1000000.0); // exposure time in seconds
                 exposureTime /= (1.0 / _cardProperties.DetectorConfig.PixelClockRateHz); // exposure time in pixel clocks
-                _controlObject.WriteToCard(100068, (ushort)exposureTime);
+                _controlObject.WriteToCard((int)EnFpgaRegs.ExpTime, (ushort)exposureTime);
 
                 // The setter accepts 0 to 360 inclusive. Taking the value modulo 360 here sends
                 // 360 to the card as 0.
                 _cardProperties.DetectorConfig.LockInPhase = (ushort)(_cardProperties.DetectorConfig.LockInPhase % 360);
-                _controlObject.WriteToCard(502, _cardProperties.DetectorConfig.LockInPhase);
+                _controlObject.WriteToCard((int)EnMicroRegs.LockInPhaseAngle, _cardProperties.DetectorConfig.LockInPhase);
 
-                _controlObject.WriteToCard(504, (byte)_cardProperties.DetectorConfig.PowerMode);
+                _controlObject.WriteToCard((int)EnMicroRegs.PowerMode, (byte)_cardProperties.DetectorConfig.PowerMode);
 
                 // Read-modify-write: only bits 5 (frame averaging disabled) and 26 (temperature
                 // frame averaging) are changed, and every other micro control bit is written back
@@ -1753,8 +1753,8 @@ namespace uBolometerDLL
                 }
                 _controlObject.WriteMicroControlReg(currentmcr);
 
-                _controlObject.WriteToCard(100598, _cardProperties.DetectorConfig.UnderRangePixelThreshold);
-                _controlObject.WriteToCard(100602, _cardProperties.DetectorConfig.OverRangePixelThreshold);
+                _controlObject.WriteToCard((int)EnFpgaRegs.UnderRangePixelThreshold, _cardProperties.DetectorConfig.UnderRangePixelThreshold);
+                _controlObject.WriteToCard((int)EnFpgaRegs.OverRangePixelThreshold, _cardProperties.DetectorConfig.OverRangePixelThreshold);
 
                 // update the data thread if needs be
                 _dataObject.SetDetectorConfig(ref _cardProperties.DetectorConfig);
@@ -1766,15 +1766,15 @@ namespace uBolometerDLL
                     // of the area differs from _currentArea.
                     if (areaChanged) // only need to reset the device if a parameter was changed that requires it, otherwise just restart the micro
                     {
-                        _controlObject.ReadFromCard(100010, out ushort rxBuffer);
+                        _controlObject.ReadFromCard((int)EnFpgaRegs.ControlL, out ushort rxBuffer);
                         rxBuffer = (ushort)(rxBuffer & ~(1 << 12));
-                        _controlObject.WriteToCard(100010, rxBuffer);    // reset the card        
-                        _controlObject.ReadFromCard(100010, out rxBuffer);
+                        _controlObject.WriteToCard((int)EnFpgaRegs.ControlL, rxBuffer);    // reset the card        
+                        _controlObject.ReadFromCard((int)EnFpgaRegs.ControlL, out rxBuffer);
                         rxBuffer = (ushort)(rxBuffer | (1 << 12));
-                        _controlObject.WriteToCard(100010, rxBuffer);    // clear the reset
-                        _controlObject.ReadFromCard(100010, out rxBuffer);
+                        _controlObject.WriteToCard((int)EnFpgaRegs.ControlL, rxBuffer);    // clear the reset
+                        _controlObject.ReadFromCard((int)EnFpgaRegs.ControlL, out rxBuffer);
                         rxBuffer = (ushort)(rxBuffer & ~(1 << 12));
-                        _controlObject.WriteToCard(100010, rxBuffer);    // reassert it for the next cycle
+                        _controlObject.WriteToCard((int)EnFpgaRegs.ControlL, rxBuffer);    // reassert it for the next cycle
                     }
                     // operating mode must be written after area, because when it is written the firmware regenerates the SCD control paramters for the new area, overwriting what we just set
 
@@ -1784,7 +1784,7 @@ namespace uBolometerDLL
                         // written, and the start bits in 100010 are left alone. Every other type
                         // is started in continuous mode through StartDetector, which writes the
                         // mode and then sets bits 5 and 6.
-                        _controlObject.WriteToCard(100258, (byte)(_cardProperties.DetectorConfig.OperatingMode));    // start detector in specified operating mode       
+                        _controlObject.WriteToCard((int)EnFpgaRegs.OperatingMode, (byte)(_cardProperties.DetectorConfig.OperatingMode));    // start detector in specified operating mode       
                     }
                     else
                     {
@@ -2513,7 +2513,7 @@ namespace uBolometerDLL
         {
             get
             {
-                if (_controlObject.ReadFromCard(100776, out byte res) == 0)
+                if (_controlObject.ReadFromCard((int)EnFpgaRegs.ChopperParkTrim, out byte res) == 0)
                 {
                     _cardProperties.DetectorConfig.ChopperParkTrim = res;
                 }
@@ -2522,7 +2522,7 @@ namespace uBolometerDLL
             }
             set
             {
-                if (_controlObject.WriteToCard(100776, value) != 0)
+                if (_controlObject.WriteToCard((int)EnFpgaRegs.ChopperParkTrim, value) != 0)
                 {
                     throw new UbolException(EnErrorCodes.ErrComms.ToString());
                 }
@@ -2690,7 +2690,7 @@ namespace uBolometerDLL
             // been seen; logging of one cycle starts after it.
             _controlObject.WriteFpgaControlReg(0);
             _controlObject.WriteFpgaControlReg(1);
-            _controlObject.WriteToCard(100258, 0x82);
+            _controlObject.WriteToCard((int)EnFpgaRegs.OperatingMode, (byte)EnOperatingModes.RawCapture);
             _controlObject.WriteFpgaControlReg(1);
             _controlObject.WriteFpgaControlReg(0x61);
             _dataObject.StartLoggingToFolder(folderName, _cardProperties, true, logBitmap, logColour, offset, scale, "", logDecimate);
@@ -2732,17 +2732,17 @@ namespace uBolometerDLL
             {
                 p1bits |= (uint)((p1 * -1) & 0xffff);  //  negative
             }
-            _controlObject.WriteToCard(100698, p1bits);
+            _controlObject.WriteToCard((int)EnFpgaRegs.SysPllDw, p1bits);
             // Register 100714 selects command 6, then command 2. Each command is latched by a
             // 0-1-0 pulse on 100716, so the order of the writes matters.
-            _controlObject.WriteToCard(100714, (byte)0x06);
-            _controlObject.WriteToCard(100716, (byte)0);
-            _controlObject.WriteToCard(100716, (byte)0x01);
-            _controlObject.WriteToCard(100716, (byte)0);
-            _controlObject.WriteToCard(100714, (byte)0x02);
-            _controlObject.WriteToCard(100716, (byte)0x00);
-            _controlObject.WriteToCard(100716, (byte)0x01);
-            _controlObject.WriteToCard(100716, (byte)0x00);
+            _controlObject.WriteToCard((int)EnFpgaRegs.SysPllAdd, (byte)0x06);
+            _controlObject.WriteToCard((int)EnFpgaRegs.SysPllControl, (byte)0);
+            _controlObject.WriteToCard((int)EnFpgaRegs.SysPllControl, (byte)0x01);
+            _controlObject.WriteToCard((int)EnFpgaRegs.SysPllControl, (byte)0);
+            _controlObject.WriteToCard((int)EnFpgaRegs.SysPllAdd, (byte)0x02);
+            _controlObject.WriteToCard((int)EnFpgaRegs.SysPllControl, (byte)0x00);
+            _controlObject.WriteToCard((int)EnFpgaRegs.SysPllControl, (byte)0x01);
+            _controlObject.WriteToCard((int)EnFpgaRegs.SysPllControl, (byte)0x00);
 
         }
 
