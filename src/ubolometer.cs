@@ -422,7 +422,7 @@ namespace uBolometerDLL
             // their device lists are refreshed.
             if (_controlObject == null)
             {
-                _controlObject = new ClsControlThread(serialNumber, ftdiDevices, VID, PID, 3000000/2, KEITVID, KEITPID, _debugLogger);
+                _controlObject = new ClsControlThread(serialNumber, ftdiDevices, VID, PID, Constants.MainControlBaudRate, KEITVID, KEITPID, _debugLogger);
             }
             else
             {
@@ -1046,7 +1046,7 @@ namespace uBolometerDLL
 
             // Returns the cached frame last delivered by DataProgress; it does not wait for a new
             // one. Before the first frame this is the default FrameData.
-            if(_lastRawFrameTime.ElapsedMilliseconds > 2000)
+            if(_lastRawFrameTime.ElapsedMilliseconds > PeriodicMicroRead)
             {
                  _controlObject.ReadBoardTemp(0, out float _);
             }
@@ -1070,7 +1070,7 @@ namespace uBolometerDLL
                 throw new UbolException(EnErrorCodes.ErrWrongOperatingMode.ToString());
             }
 
-            if (_lastAveragedFrameTime.ElapsedMilliseconds > 2000)
+            if (_lastAveragedFrameTime.ElapsedMilliseconds > PeriodicMicroRead)
             {
                 _controlObject.ReadBoardTemp(0, out float _);
             }
@@ -1096,7 +1096,7 @@ namespace uBolometerDLL
                 throw new UbolException(EnErrorCodes.ErrWrongOperatingMode.ToString());
             }
 
-            if (_lastAveragedLockedFrameTime.ElapsedMilliseconds > 2000)
+            if (_lastAveragedLockedFrameTime.ElapsedMilliseconds > PeriodicMicroRead)
             {
                 _controlObject.ReadBoardTemp(0, out float _);
             }
@@ -1233,7 +1233,7 @@ namespace uBolometerDLL
             {
                 // Both emitter powers are limited to 0 to 800 mW. The value is only cached until
                 // UpdateDetectorSettings.
-                if (value > 800)
+                if (value > Constants.MaxModulationPower)
                 {
                     throw new UbolException(EnErrorCodes.ErrModPower.ToString());
                 }
@@ -1249,7 +1249,7 @@ namespace uBolometerDLL
             get => _cardProperties.DetectorConfig.EmitterSettings.SetOffPowerMw;
             set
             {
-                if (value > 800)
+                if (value > Constants.MaxModulationPower)
                 {
                     throw new UbolException(EnErrorCodes.ErrModPower.ToString());
                 }
@@ -1696,7 +1696,7 @@ namespace uBolometerDLL
                 // 192. The split is made on the MicroFwVersion read in
                 // ReadPropertiesWithoutGainOffset, so that read must have run first, or the
                 // version stays at 0 and the old address is used.
-                if (_cardProperties.MicroFwVersion < 1536)
+                if (_cardProperties.MicroFwVersion < Constants.MicroFirmwareRev6Onwards)
                 {
                     _controlObject.WriteToCard((int)EnFpgaRegs.ModSources, modsource);
                 }
@@ -1965,7 +1965,7 @@ namespace uBolometerDLL
             // comment below explains.
             StopDetector();   // stop the detector
 
-            EnErrorCodes status = _controlObject.DownloadFile("fpga.rbf", fileName, out errorString);   //  write the fpga firmware file
+            EnErrorCodes status = _controlObject.DownloadFile(Constants.FilenameFpga, fileName, out errorString);   //  write the fpga firmware file
 
             if (status != EnErrorCodes.ErrNone)
             {
@@ -1984,12 +1984,12 @@ namespace uBolometerDLL
     
         public EnErrorCodes EraseFpgaFirmware(out string errorString)
         {
-            return _controlObject.EraseFile("fpga.rbf", out errorString);
+            return _controlObject.EraseFile(Constants.FilenameFpga, out errorString);
         }
 
         public EnErrorCodes UploadSettingsFile(string fileName, out string errorString)
         {
-            EnErrorCodes status = _controlObject.UploadFile("config.txt", fileName, out errorString);
+            EnErrorCodes status = _controlObject.UploadFile(Constants.FilenameSettings, fileName, out errorString);
             if (status != EnErrorCodes.ErrNone)
             {
                 throw new UbolException(EnErrorCodes.ErrFileError.ToString(), new UbolException(errorString));
@@ -2000,7 +2000,7 @@ namespace uBolometerDLL
 
         public EnErrorCodes UploadSettingsFileToMemory(out string fileContents, out string errorString)
         {
-            EnErrorCodes status = _controlObject.UploadFile("config.txt", out fileContents, out errorString);   //  read the settings file
+            EnErrorCodes status = _controlObject.UploadFile(Constants.FilenameSettings, out fileContents, out errorString);   //  read the settings file
             if (status != EnErrorCodes.ErrNone)
             {
                 throw new UbolException(EnErrorCodes.ErrFileError.ToString(), new UbolException(errorString));
@@ -2011,12 +2011,12 @@ namespace uBolometerDLL
 
         public EnErrorCodes DownloadSettingsFile(string fileName, out string errorString)
         {
-            return _controlObject.DownloadFile("config.txt", File.ReadAllBytes(fileName), out errorString);
+            return _controlObject.DownloadFile(Constants.FilenameSettings, File.ReadAllBytes(fileName), out errorString);
         }
 
         public EnErrorCodes DownloadSettingsFileFromMemory(string fileContents, out string errorString)
         {
-            EnErrorCodes status = _controlObject.DownloadFile("config.txt", Encoding.ASCII.GetBytes(fileContents), out errorString);
+            EnErrorCodes status = _controlObject.DownloadFile(Constants.FilenameSettings, Encoding.ASCII.GetBytes(fileContents), out errorString);
 
             if (status != EnErrorCodes.ErrNone)
             {
@@ -2028,12 +2028,12 @@ namespace uBolometerDLL
 
         public EnErrorCodes EraseSettingsFile(out string errorString)
         {
-            return _controlObject.EraseFile("config.txt", out errorString);
+            return _controlObject.EraseFile(Constants.FilenameSettings, out errorString);
         }
 
         public EnErrorCodes UploadGainCal(string fileName, out string errorString)
         {
-            EnErrorCodes status = _controlObject.UploadFloatCsvFile("1:/gains.bin", fileName, out errorString);
+            EnErrorCodes status = _controlObject.UploadFloatCsvFile(Constants.FilenameGainCal, fileName, out errorString);
             if (status != EnErrorCodes.ErrNone)
             {
                 throw new UbolException(EnErrorCodes.ErrFileError.ToString(), new UbolException(errorString));
@@ -2044,7 +2044,7 @@ namespace uBolometerDLL
 
         public EnErrorCodes DownloadGainCal(string fileName, out string errorString)
         {
-            EnErrorCodes status = _controlObject.DownloadFloatCsvFile("1:/gains.bin", fileName, out errorString, _cardProperties.DetectorConfig.MaxArea.Cols, _cardProperties.DetectorConfig.MaxArea.Rows);
+            EnErrorCodes status = _controlObject.DownloadFloatCsvFile(Constants.FilenameGainCal, fileName, out errorString, _cardProperties.DetectorConfig.MaxArea.Cols, _cardProperties.DetectorConfig.MaxArea.Rows);
 
             if (status != EnErrorCodes.ErrNone)
             {
@@ -2056,38 +2056,38 @@ namespace uBolometerDLL
 
         public EnErrorCodes EraseGainCal(out string errorString)
         {
-            return _controlObject.EraseFile("1:/gains.bin", out errorString);
+            return _controlObject.EraseFile(Constants.FilenameGainCal, out errorString);
         }
 
         public EnErrorCodes UploadLabviewStorageFile(string fileName, out string errorString)
         {
-            return _controlObject.UploadFile("0:/lvstore.bin", fileName, out errorString);
+            return _controlObject.UploadFile(Constants.FilenameLabviewStorage, fileName, out errorString);
         }
 
         public EnErrorCodes UploadLabviewStorageFile(out byte[] data, out string errorString)
         {
-            return _controlObject.UploadFile("0:/lvstore.bin", out data, out errorString);
+            return _controlObject.UploadFile(Constants.FilenameLabviewStorage, out data, out errorString);
         }
 
         public EnErrorCodes DownloadLabviewStorageFile(string fileName, out string errorString)
         {
             // Storage file downloads are capped at 8 MiB.
-            return _controlObject.DownloadFile("0:/lvstore.bin", fileName, out errorString, maxFileSize: 8 * 1024 * 1024);
+            return _controlObject.DownloadFile(Constants.FilenameLabviewStorage, fileName, out errorString, maxFileSize: Constants.MaxLabviewSize);
         }
 
         public EnErrorCodes DownloadLabviewStorageFile(byte[] data, out string errorString)
         {
-            return _controlObject.DownloadFile("0:/lvstore.bin", data, out errorString, maxFileSize: 8 * 1024 * 1024);
+            return _controlObject.DownloadFile(Constants.FilenameLabviewStorage, data, out errorString, maxFileSize: Constants.MaxLabviewSize);
         }
 
         public EnErrorCodes EraseLabviewStorageFile(out string errorString)
         {
-            return _controlObject.EraseFile("0:/lvstore.bin", out errorString);
+            return _controlObject.EraseFile(Constants.FilenameLabviewStorage, out errorString);
         }
 
         public EnErrorCodes UploadDarkOffsetCal(string fileName, out string errorString)
         {
-            EnErrorCodes status = _controlObject.UploadFloatCsvFile("1:/offsets.bin", fileName, out errorString);
+            EnErrorCodes status = _controlObject.UploadFloatCsvFile(Constants.FilenameOffsetCal, fileName, out errorString);
             if (status != EnErrorCodes.ErrNone)
             {
                 throw new UbolException(EnErrorCodes.ErrFileError.ToString(), new UbolException(errorString));
@@ -2098,7 +2098,7 @@ namespace uBolometerDLL
 
         public EnErrorCodes DownloadDarkOffsetCal(string fileName, out string errorString)
         {
-            EnErrorCodes status = _controlObject.DownloadFloatCsvFile("1:/offsets.bin", fileName, out errorString, _cardProperties.DetectorConfig.MaxArea.Cols, _cardProperties.DetectorConfig.MaxArea.Rows);
+            EnErrorCodes status = _controlObject.DownloadFloatCsvFile(Constants.FilenameOffsetCal, fileName, out errorString, _cardProperties.DetectorConfig.MaxArea.Cols, _cardProperties.DetectorConfig.MaxArea.Rows);
 
             if (status != EnErrorCodes.ErrNone)
             {
@@ -2110,7 +2110,7 @@ namespace uBolometerDLL
 
         public EnErrorCodes EraseDarkOffsetCal(out string errorString)
         {
-            return _controlObject.EraseFile("1:/offsets.bin", out errorString);
+            return _controlObject.EraseFile(Constants.FilenameOffsetCal, out errorString);
         }
 
         public EnErrorCodes DownloadDetectorCalData(string fileName, out string errorString)
@@ -2125,13 +2125,13 @@ namespace uBolometerDLL
             {
                 // Any failure of this preliminary upload is ignored; the download below runs
                 // either way.
-                _controlObject.UploadFile("1:/caldata.bin", null, out errorString);
+                _controlObject.UploadFile(Constants.FilenameDetectorCalibration, null, out errorString);
             }
             catch
             {
             }
 
-            EnErrorCodes status = _controlObject.DownloadFile("1:/caldata.bin", fileName, out errorString);   //  write the detector calibration file
+            EnErrorCodes status = _controlObject.DownloadFile(Constants.FilenameDetectorCalibration, fileName, out errorString);   //  write the detector calibration file
             if (status != EnErrorCodes.ErrNone)
             {
                 throw new UbolException(EnErrorCodes.ErrFileError.ToString(), new UbolException(errorString));
@@ -2144,7 +2144,7 @@ namespace uBolometerDLL
         public EnErrorCodes UploadDetectorCalData(string fileName, out string errorString)
         {
 
-            EnErrorCodes status = _controlObject.UploadFile("1:/caldata.bin", fileName, out errorString);   //  read the file
+            EnErrorCodes status = _controlObject.UploadFile(Constants.FilenameDetectorCalibration, fileName, out errorString);   //  read the file
             if (status != EnErrorCodes.ErrNone)
             {
                 throw new UbolException(EnErrorCodes.ErrFileError.ToString(), new UbolException(errorString));
@@ -2156,7 +2156,7 @@ namespace uBolometerDLL
 
         public EnErrorCodes EraseDetectorCalData(out string errorString)
         {
-            return _controlObject.EraseFile("1:/caldata.bin", out errorString);
+            return _controlObject.EraseFile(Constants.FilenameDetectorCalibration, out errorString);
         }
 
         public EnErrorCodes DownloadDetectorConfig(string fileName, out string errorString)
@@ -2168,7 +2168,7 @@ namespace uBolometerDLL
             }
 
 
-            EnErrorCodes status = _controlObject.DownloadFile("1:/config.txt", fileName, out errorString);   //  write the detector config file
+            EnErrorCodes status = _controlObject.DownloadFile(Constants.FilenameDetectorConfig, fileName, out errorString);   //  write the detector config file
             if (status != EnErrorCodes.ErrNone)
             {
                 throw new UbolException(EnErrorCodes.ErrFileError.ToString(), new UbolException(errorString));
@@ -2181,7 +2181,7 @@ namespace uBolometerDLL
         public EnErrorCodes DownloadDetectorConfigFromMemory(string fileContents, out string errorString)
         {
 
-            EnErrorCodes status = _controlObject.DownloadFile("1:/config.txt", Encoding.ASCII.GetBytes(fileContents), out errorString); // write the detector config file
+            EnErrorCodes status = _controlObject.DownloadFile(Constants.FilenameDetectorConfig, Encoding.ASCII.GetBytes(fileContents), out errorString); // write the detector config file
             if (status != EnErrorCodes.ErrNone)
             {
                 throw new UbolException(EnErrorCodes.ErrFileError.ToString(), new UbolException(errorString));
@@ -2195,7 +2195,7 @@ namespace uBolometerDLL
 
         public EnErrorCodes UploadDetectorConfig(string fileName, out string errorString)
         {
-            EnErrorCodes status = _controlObject.UploadFile("1:/config.txt", fileName, out errorString);
+            EnErrorCodes status = _controlObject.UploadFile(Constants.FilenameDetectorConfig, fileName, out errorString);
             if (status != EnErrorCodes.ErrNone)
             {
                 throw new UbolException(EnErrorCodes.ErrFileError.ToString(), new UbolException(errorString));
@@ -2206,7 +2206,7 @@ namespace uBolometerDLL
 
         public EnErrorCodes UploadDetectorConfig(out string fileContents, out string errorString)
         {
-            EnErrorCodes status = _controlObject.UploadFile("1:/config.txt", out fileContents, out errorString);
+            EnErrorCodes status = _controlObject.UploadFile(Constants.FilenameDetectorConfig, out fileContents, out errorString);
             if (status != EnErrorCodes.ErrNone)
             {
                 throw new UbolException(EnErrorCodes.ErrFileError.ToString(), new UbolException(errorString));
@@ -2217,7 +2217,7 @@ namespace uBolometerDLL
 
         public EnErrorCodes EraseDetectorConfig(out string errorString)
         {
-            return _controlObject.EraseFile("1:/config.txt", out errorString);
+            return _controlObject.EraseFile(Constants.FilenameDetectorConfig, out errorString);
         }
 
         public EnErrorCodes DownloadDetectorRoConfig(string fileName, out string errorString)
@@ -2235,7 +2235,7 @@ namespace uBolometerDLL
                 // An upload that succeeds means the read-only config is already on the card, and
                 // it may be written only once. Any exception from the probe is taken to mean the
                 // file is absent.
-                status = _controlObject.UploadFile("1:/ROconfig.txt", out string _, out errorString);  // check if file exists
+                status = _controlObject.UploadFile(Constants.FilenameDetectorRoConfig, out string _, out errorString);  // check if file exists
             }
             catch  //  file doesnt exist - this is expected.....
             {
@@ -2248,7 +2248,7 @@ namespace uBolometerDLL
                 return EnErrorCodes.ErrCalFileAlreadyPresent;   // give up - this file may only be downloaded once
             }
 
-            status = _controlObject.DownloadFile("1:/ROconfig.txt", fileName, out errorString);   //  write the detector config file
+            status = _controlObject.DownloadFile(Constants.FilenameDetectorRoConfig, fileName, out errorString);   //  write the detector config file
             if (status != EnErrorCodes.ErrNone)
             {
                 throw new UbolException(EnErrorCodes.ErrFileError.ToString(), new UbolException(errorString));
@@ -2267,12 +2267,12 @@ namespace uBolometerDLL
             FileInfo fileStat = new FileInfo(fileName);
             // Scratch-pad and SCD compensation files are limited to 1 MiB (1,048,576 bytes) and
             // checked before any transfer.
-            if (fileStat.Length > (1024 * 1024))
+            if (fileStat.Length > Constants.ScratchPadMaxSize)
             {
-                errorString = "File size exceeds " + (1024 * 1024).ToString() + "Bytes";
+                errorString = "File size exceeds " + Constants.ScratchPadMaxSize.ToString() + "Bytes";
                 return EnErrorCodes.ErrFileSize;
             }
-            EnErrorCodes status = _controlObject.DownloadFile("scratch.bin", fileName, out errorString);   //  write the scratch pad file
+            EnErrorCodes status = _controlObject.DownloadFile(Constants.FilenameScratchpad, fileName, out errorString);   //  write the scratch pad file
             if (status != EnErrorCodes.ErrNone)
             {
                 throw new UbolException(EnErrorCodes.ErrFileError.ToString(), new UbolException(errorString));
@@ -2285,7 +2285,7 @@ namespace uBolometerDLL
         public EnErrorCodes UploadScratchPad(string fileName, out string errorString)
         {
 
-            EnErrorCodes status = _controlObject.UploadFile("scratch.bin", fileName, out errorString);   //  read the file
+            EnErrorCodes status = _controlObject.UploadFile(Constants.FilenameScratchpad, fileName, out errorString);   //  read the file
             if (status != EnErrorCodes.ErrNone)
             {
                 throw new UbolException(EnErrorCodes.ErrFileError.ToString(), new UbolException(errorString));
@@ -2297,7 +2297,7 @@ namespace uBolometerDLL
 
         public EnErrorCodes EraseScratchPad(out string errorString)
         {
-            return _controlObject.EraseFile("scratch.bin", out errorString);
+            return _controlObject.EraseFile(Constants.FilenameScratchpad, out errorString);
         }
 
         public EnErrorCodes DownloadSCDCompData(string fileName, out string errorString)
@@ -2313,7 +2313,7 @@ namespace uBolometerDLL
                 errorString = "File size exceeds " + (1024 * 1024).ToString() + "Bytes";
                 return EnErrorCodes.ErrFileSize;
             }
-            EnErrorCodes status = _controlObject.DownloadFile("1:/compdata.bin", fileName, out errorString);   //  write the SCD comp file
+            EnErrorCodes status = _controlObject.DownloadFile(Constants.FilenameScdCompData, fileName, out errorString);   //  write the SCD comp file
             if (status != EnErrorCodes.ErrNone)
             {
                 throw new UbolException(EnErrorCodes.ErrFileError.ToString(), new UbolException(errorString));
@@ -2325,7 +2325,7 @@ namespace uBolometerDLL
         public EnErrorCodes UploadSCDCompData(string fileName, out string errorString)
         {
 
-            EnErrorCodes status = _controlObject.UploadFile("1:/compdata.bin", fileName, out errorString);   //  read the file
+            EnErrorCodes status = _controlObject.UploadFile(Constants.FilenameScdCompData, fileName, out errorString);   //  read the file
             if (status != EnErrorCodes.ErrNone)
             {
                 throw new UbolException(EnErrorCodes.ErrFileError.ToString(), new UbolException(errorString));
@@ -2337,12 +2337,12 @@ namespace uBolometerDLL
 
         public EnErrorCodes EraseSCDCompData(out string errorString)
         {
-            return _controlObject.EraseFile("1:/compdata.bin", out errorString);
+            return _controlObject.EraseFile(Constants.FilenameScdCompData, out errorString);
         }
 
         public EnErrorCodes UploadArbitraryWaveform(string fileName, out string errorString)
         {
-            EnErrorCodes status = _controlObject.UploadWaveformFile("1:/waveform.bin", fileName, out errorString);   //  read the waveform file
+            EnErrorCodes status = _controlObject.UploadWaveformFile(Constants.FilenameWaveformData, fileName, out errorString);   //  read the waveform file
             if (status != EnErrorCodes.ErrNone)
             {
                 throw new UbolException(EnErrorCodes.ErrFileError.ToString(), new UbolException(errorString));
@@ -2353,7 +2353,7 @@ namespace uBolometerDLL
 
         public EnErrorCodes EraseArbitraryWaveform(out string errorString)
         {
-            return _controlObject.EraseFile("1:/waveform.bin", out errorString);
+            return _controlObject.EraseFile(Constants.FilenameWaveformData, out errorString);
         }
 
         public EnErrorCodes DownloadArbitraryWaveform(string filename, out string errMsg)
@@ -2410,7 +2410,7 @@ namespace uBolometerDLL
                     // Samples are copied as raw bytes, 2 per sample, in the machine's byte order.
                     Buffer.BlockCopy(aw, 0, byteArray, 0, waveForms * 2);
 
-                    return _controlObject.DownloadFile("1:/waveform.bin", byteArray, out errMsg);
+                    return _controlObject.DownloadFile(Constants.FilenameWaveformData, byteArray, out errMsg);
                 }
 
             }
@@ -3378,12 +3378,12 @@ namespace uBolometerDLL
         }
         public EnErrorCodes ProxyControlDataWriteScratchPadDevice(byte[] fileContents, out string errorString)
         {
-            return _controlObject.DownloadFile("scratch.bin", fileContents, out errorString);   //  write the scratch pad file
+            return _controlObject.DownloadFile(Constants.FilenameScratchpad, fileContents, out errorString);   //  write the scratch pad file
         }
 
         public EnErrorCodes ProxyControlDataReadScratchPadDevice(out byte[] fileContents, out string errorString)
         {
-            return _controlObject.UploadFile("scratch.bin", out fileContents, out errorString);   //  read the scratch pad file
+            return _controlObject.UploadFile(Constants.FilenameScratchpad, out fileContents, out errorString);   //  read the scratch pad file
         }
     }
 }
