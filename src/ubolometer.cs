@@ -293,7 +293,7 @@ namespace uBolometerDLL
             _controlObject.ReadFromCard((int)EnFpgaRegs.ControlL, out rxBuffer);
             // Clears bits 5 and 6, the two start bits set by StartDetector, and keeps every other
             // bit in register 100010.
-            rxBuffer = (ushort)(rxBuffer & ~(1 << 5 | 1 << 6));
+            rxBuffer = (ushort)(rxBuffer & ~Constants.FpgaCtrlRunContinuous);
             _controlObject.WriteToCard((int)EnFpgaRegs.ControlL, rxBuffer);    // stop detector
         }
 
@@ -310,13 +310,13 @@ namespace uBolometerDLL
 
             if (autoSingle == EnStartModes.Continuous)
             {
-                // 96 = bits 5 and 6: continuous start.
-                rxBuffer |= 96;
+                // Bits 5 and 6: continuous start.
+                rxBuffer |= Constants.FpgaCtrlRunContinuous;
 
             } else
             {
-                // 32 = bit 5 only: single-shot start.
-                rxBuffer |= 32;
+                // Bit 5 only: single-shot start.
+                rxBuffer |= Constants.FpgaCtrlRunSingleShot;
             }
 
             _controlObject.WriteToCard((int)EnFpgaRegs.ControlL, rxBuffer);    // start detector in specified operating mode
@@ -333,7 +333,7 @@ namespace uBolometerDLL
 
             // The first test is implied by the second, so the result is true whenever bit 5 is
             // set, in both single and continuous mode.
-            return (rxBuffer & (1 << 5 | 1 << 6)) == (1 << 5 | 1 << 6) || (rxBuffer & (1 << 5)) == (1 << 5);
+            return (rxBuffer & Constants.FpgaCtrlRunContinuous) == Constants.FpgaCtrlRunContinuous || (rxBuffer & Constants.FpgaCtrlRunSingleShot) == Constants.FpgaCtrlRunSingleShot;
         }
 
         private void ControlObject_ProgressUpdate(int progress)
@@ -751,7 +751,7 @@ namespace uBolometerDLL
 
                 _controlObject.ReadFromCard((int)EnFpgaRegs.ControlL, out microControlReg);
 
-                _cardProperties.DetectorConfig.ChopperEnabled = (microControlReg & (0x100)) != 0;
+                _cardProperties.DetectorConfig.ChopperEnabled = (microControlReg & Constants.FpgaCtrlChopperEnabled) != 0;
 
                 // These assignments go through the public property getters, each of which reads
                 // the card and falls back to the cached value if the read fails.
@@ -984,10 +984,10 @@ namespace uBolometerDLL
             sc += _controlObject.ReadMicroStatusReg(out uint microStatusReg);
             // Status bit 0 set means running. In the control register the TEC is disabled when bit
             // 0 is set, and that adds the Disabled flag to the status.
-            myTc.Status = ((microStatusReg & 1)>0) ? (byte)EnTecStatus.Running : (byte)EnTecStatus.Idle;
+            myTc.Status = ((microStatusReg & Constants.MicroStatTempGood)>0) ? (byte)EnTecStatus.Running : (byte)EnTecStatus.Idle;
 
             sc += _controlObject.ReadMicroControlReg(out uint microControlReg);
-            myTc.Status |= ((microControlReg & 1)>0) ? (byte)EnTecStatus.Disabled : (byte)0;
+            myTc.Status |= ((microControlReg & Constants.StMicroControlBits.MicroCtrlTecDisable)>0) ? (byte)EnTecStatus.Disabled : (byte)0;
 
             sc += _controlObject.ReadFromCard((int)EnMicroRegs.AdcTecI, out ushort res);
             myTc.TecCurrent = res;
@@ -1016,7 +1016,7 @@ namespace uBolometerDLL
             myTc.Status = ((microStatusReg & 4)>0) ? (byte)EnTecStatus.Running : (byte)EnTecStatus.Idle;
 
             sc += _controlObject.ReadMicroControlReg(out uint microControlReg);
-            myTc.Status |= ((microControlReg & 8)>0) ? (byte)EnTecStatus.Disabled : (byte)0;
+            myTc.Status |= ((microControlReg & Constants.StMicroControlBits.MicroCtrlSagnacDisable)>0) ? (byte)EnTecStatus.Disabled : (byte)0;
 
             sc += _controlObject.ReadFromCard((int)EnMicroRegs.SagnacExtITec, out ushort res);
             myTc.TecCurrent = res;
@@ -1554,7 +1554,7 @@ namespace uBolometerDLL
                 {
                     // Control bit 3 set means the Sagnac TEC is disabled, so enabled is read as
                     // the bit being clear.
-                    _cardProperties.DetectorConfig.SagnacEnabled = ((temp & (1 << 3)) == 0);
+                    _cardProperties.DetectorConfig.SagnacEnabled = ((temp & Constants.StMicroControlBits.MicroCtrlSagnacDisable) == 0);
                 }
 
                 return _cardProperties.DetectorConfig.SagnacEnabled;
@@ -1567,11 +1567,11 @@ namespace uBolometerDLL
 
                 if (value == true)
                 {
-                    temp = temp & ~(uint)0x8;  // clear the bit to enable the sagnac comp tec, don't touch anything else
+                    temp = temp & ~Constants.StMicroControlBits.MicroCtrlSagnacDisable;  // clear the bit to enable the sagnac comp tec, don't touch anything else
                 }
                 else
                 {
-                    temp |= 0x8;   // set the bit and disable Sagnac tec
+                    temp |= Constants.StMicroControlBits.MicroCtrlSagnacDisable;   // set the bit and disable Sagnac tec
                 }
 
                 _controlObject.WriteMicroControlReg(temp);
@@ -1587,7 +1587,7 @@ namespace uBolometerDLL
                 if (_controlObject.ReadMicroControlReg(out uint temp) == 0)
                 {
                     // Same inverted sense on bit 0 for the detector TEC.
-                    _cardProperties.DetectorConfig.DetectorTecEnabled = ( (temp & (1<<0)) == 0);
+                    _cardProperties.DetectorConfig.DetectorTecEnabled = ( (temp & Constants.StMicroControlBits.MicroCtrlTecDisable) == 0);
                 }
 
                 return _cardProperties.DetectorConfig.DetectorTecEnabled;
@@ -1601,11 +1601,11 @@ namespace uBolometerDLL
 
                 if (value)
                 {
-                    temp = temp & ~(uint)0x1; // clear the bit to enable the det comp tec, don't touch anything else
+                    temp = temp & ~Constants.StMicroControlBits.MicroCtrlTecDisable; // clear the bit to enable the det comp tec, don't touch anything else
                 }
                 else
                 {
-                    temp |= 0x1;   // set the bit and disable det tec
+                    temp |= Constants.StMicroControlBits.MicroCtrlTecDisable;   // set the bit and disable det tec
                 }
 
                 _controlObject.WriteMicroControlReg(temp);
@@ -1737,19 +1737,19 @@ namespace uBolometerDLL
                 _controlObject.ReadMicroControlReg(out uint currentmcr);
                 if (_cardProperties.DetectorConfig.FrameAveragingDisabled)
                 {
-                    currentmcr = (currentmcr | (1 << 5));
+                    currentmcr = (currentmcr | Constants.StMicroControlBits.MicroCtrlFrameAvDisable);
                 }
                 else
                 {
-                    currentmcr = (currentmcr & ~(uint)(1 << 5));
+                    currentmcr = (currentmcr & ~Constants.StMicroControlBits.MicroCtrlFrameAvDisable);
                 }
                 if (_cardProperties.DetectorConfig.TemperatureFrameAverageEnabled)
                 {
-                    currentmcr = (currentmcr | (1 << 26));
+                    currentmcr = (currentmcr | Constants.StMicroControlBits.MicroCtrlTempFrameAvEnable);
                 }
                 else
                 {
-                    currentmcr = (uint)(currentmcr & ~(1 << 26));
+                    currentmcr = (currentmcr & ~Constants.StMicroControlBits.MicroCtrlTempFrameAvEnable);
                 }
                 _controlObject.WriteMicroControlReg(currentmcr);
 
@@ -1767,13 +1767,13 @@ namespace uBolometerDLL
                     if (areaChanged) // only need to reset the device if a parameter was changed that requires it, otherwise just restart the micro
                     {
                         _controlObject.ReadFromCard((int)EnFpgaRegs.ControlL, out ushort rxBuffer);
-                        rxBuffer = (ushort)(rxBuffer & ~(1 << 12));
+                        rxBuffer = (ushort)(rxBuffer & ~Constants.FpgaUdpateDetector);
                         _controlObject.WriteToCard((int)EnFpgaRegs.ControlL, rxBuffer);    // reset the card        
                         _controlObject.ReadFromCard((int)EnFpgaRegs.ControlL, out rxBuffer);
-                        rxBuffer = (ushort)(rxBuffer | (1 << 12));
+                        rxBuffer = (ushort)(rxBuffer | Constants.FpgaUdpateDetector);
                         _controlObject.WriteToCard((int)EnFpgaRegs.ControlL, rxBuffer);    // clear the reset
                         _controlObject.ReadFromCard((int)EnFpgaRegs.ControlL, out rxBuffer);
-                        rxBuffer = (ushort)(rxBuffer & ~(1 << 12));
+                        rxBuffer = (ushort)(rxBuffer & ~Constants.FpgaUdpateDetector);
                         _controlObject.WriteToCard((int)EnFpgaRegs.ControlL, rxBuffer);    // reassert it for the next cycle
                     }
                     // operating mode must be written after area, because when it is written the firmware regenerates the SCD control paramters for the new area, overwriting what we just set
@@ -2484,7 +2484,7 @@ namespace uBolometerDLL
                 // only when the read succeeds.
                 if (_controlObject.ReadFpgaControlReg(out ushort fpgacontrolreg) == 0)
                 {
-                    _cardProperties.DetectorConfig.ChopperEnabled = ((fpgacontrolreg & (0x100)) != 0);
+                    _cardProperties.DetectorConfig.ChopperEnabled = ((fpgacontrolreg & Constants.FpgaCtrlChopperEnabled) != 0);
                 }
 
                 return _cardProperties.DetectorConfig.ChopperEnabled;
@@ -2495,13 +2495,13 @@ namespace uBolometerDLL
                 {
                     if (value == false)
                     {
-                        // 0xffff ^ 0x100 is a mask with every bit except bit 8 set, so only the
+                        // 0xffff ^ FpgaCtrlChopperEnabled has every bit set except bit 8, so only the
                         // chopper bit is cleared.
-                        fpgacontrolreg &= (0xffff ^ 0x100);  // clear the bit to disable the chopper
+                        fpgacontrolreg &= (0xffff ^ Constants.FpgaCtrlChopperEnabled);  // clear the bit to disable the chopper
                     }
                     else
                     {
-                        fpgacontrolreg |= 0x100;   // set the bit to enable the chopper
+                        fpgacontrolreg |= Constants.FpgaCtrlChopperEnabled;   // set the bit to enable the chopper
                     }
                     _controlObject.WriteFpgaControlReg(fpgacontrolreg);
                     _cardProperties.DetectorConfig.ChopperEnabled = value;
@@ -2537,7 +2537,7 @@ namespace uBolometerDLL
                 // Each SCD action sets one micro control bit: 16 for reset, 18 for auto
                 // compensation, 19 for read and 20 for write. Nothing is written if the read
                 // fails, and these methods do not clear the bits.
-                microControlReg |= (uint)1 << 16;
+                microControlReg |= Constants.StMicroControlBits.MicroCtrlScdReset;
                 _controlObject.WriteMicroControlReg(microControlReg);
             }
         }
@@ -2546,7 +2546,7 @@ namespace uBolometerDLL
         {
             if (_controlObject.ReadMicroControlReg(out uint microControlReg) == 0)
             {
-                microControlReg |= (uint)1 << 18;
+                microControlReg |= Constants.StMicroControlBits.MicroCtrlScdRunAutocompensation;
                 _controlObject.WriteMicroControlReg(microControlReg);
             }
         }
@@ -2560,7 +2560,7 @@ namespace uBolometerDLL
         {
             if (_controlObject.ReadMicroControlReg(out uint microControlReg) == 0)
             {
-                microControlReg |= (uint)1 << 19;
+                microControlReg |= Constants.StMicroControlBits.MicroCtrlScdReadCompensation;
                 _controlObject.WriteMicroControlReg(microControlReg);
             }
         }
@@ -2569,7 +2569,7 @@ namespace uBolometerDLL
         {
             if (_controlObject.ReadMicroControlReg(out uint microControlReg) == 0)
             {
-                microControlReg |= (uint)1 << 20;
+                microControlReg |= Constants.StMicroControlBits.MicroCtrlScdWriteCompensation;
                 _controlObject.WriteMicroControlReg(microControlReg);
             }
         }
@@ -2655,7 +2655,7 @@ namespace uBolometerDLL
                 _controlObject.ReadMicroControlReg(out uint temp);
                 // Only bit 11 is set; bit 3, which SagnacEnabled uses, is left as read. Errors are
                 // swallowed and the settings save is skipped.
-                temp |= 1 << 11;  // set the bit to re-enable the sagnac comp tec, don't touch anything else
+                temp |= Constants.StMicroControlBits.MicroCtrlSagnacTempLoopRestart;  // set the bit to re-enable the sagnac comp tec, don't touch anything else
                 _controlObject.WriteMicroControlReg(temp);
                 _controlObject.SaveRuntimeSettings();
             }
@@ -2839,7 +2839,7 @@ namespace uBolometerDLL
             _controlObject.ReadFpgaControlReg(out ushort ctrl);
             // Clears bit 6 of the saved FPGA control word. It is written back only once a new
             // locked frame has been seen.
-            ctrl &= 0xffff ^ (1 << 6);
+            ctrl &= 0xffff ^ Constants.FpgaCtrlContinuous;
 
             while (grabTime.ElapsedMilliseconds < 5000)
             {
@@ -2860,7 +2860,7 @@ namespace uBolometerDLL
                 if (stage2Started && _latestAveragedLockedFrame.FrameNumber != frameNumberB)
                 {
                     // restart the master reset engine
-                    ctrl &= 0xffff ^ (1 << 5);
+                    ctrl &= 0xffff ^ Constants.FpgaCtrlRunSingleShot;
                     _controlObject.WriteFpgaControlReg(ctrl);
 
                     stage3Started = true;
