@@ -83,7 +83,7 @@ namespace uBolometerDLL
         /// Value commanding detector config update when written to FPGA
         /// control register.
         /// </summary>
-        public const ushort FpgaUdpateDetector = 0x1000;
+        public const ushort FpgaUpdateDetector = 0x1000;
 
         /// <summary>
         /// Earliest micro firmware revision which supports the
@@ -249,7 +249,7 @@ namespace uBolometerDLL
             internal const uint MicroCtrlSagnacTempLoopDisable = 0x0000_0400;
             internal const uint MicroCtrlSagnacTempLoopRestart = 0x0000_0800;
             /// <summary>
-            /// Same value (0x1000) as FpgaUdpateDetector, the detector-update bit in the FPGA
+            /// Same value (0x1000) as FpgaUpdateDetector, the detector-update bit in the FPGA
             /// control register.
             /// </summary>
             internal const uint MicroCtrlUpdateDetector = 0x0000_1000;

@@ -1767,13 +1767,13 @@ namespace uBolometerDLL
                     if (areaChanged) // only need to reset the device if a parameter was changed that requires it, otherwise just restart the micro
                     {
                         _controlObject.ReadFromCard((int)EnFpgaRegs.ControlL, out ushort rxBuffer);
-                        rxBuffer = (ushort)(rxBuffer & ~Constants.FpgaUdpateDetector);
+                        rxBuffer = (ushort)(rxBuffer & ~Constants.FpgaUpdateDetector);
                         _controlObject.WriteToCard((int)EnFpgaRegs.ControlL, rxBuffer);    // reset the card        
                         _controlObject.ReadFromCard((int)EnFpgaRegs.ControlL, out rxBuffer);
-                        rxBuffer = (ushort)(rxBuffer | Constants.FpgaUdpateDetector);
+                        rxBuffer = (ushort)(rxBuffer | Constants.FpgaUpdateDetector);
                         _controlObject.WriteToCard((int)EnFpgaRegs.ControlL, rxBuffer);    // clear the reset
                         _controlObject.ReadFromCard((int)EnFpgaRegs.ControlL, out rxBuffer);
-                        rxBuffer = (ushort)(rxBuffer & ~Constants.FpgaUdpateDetector);
+                        rxBuffer = (ushort)(rxBuffer & ~Constants.FpgaUpdateDetector);
                         _controlObject.WriteToCard((int)EnFpgaRegs.ControlL, rxBuffer);    // reassert it for the next cycle
                     }
                     // operating mode must be written after area, because when it is written the firmware regenerates the SCD control paramters for the new area, overwriting what we just set
