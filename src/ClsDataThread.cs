@@ -288,8 +288,8 @@ namespace uBolometerDLL
                 f.EmitterElapsedTime = BitConverter.ToUInt32(rxData, 257);
                 // The Found and Ok device masks are 32 bits. The low 16 bits are at 261/263 and
                 // the high 16 bits at 473/475.
-                i2C.Found = (StI2CStatus.I2CDevices)(BitConverter.ToUInt16(rxData, 261) + BitConverter.ToUInt16(rxData, 473) * 65536u);
-                i2C.Ok = (StI2CStatus.I2CDevices)(BitConverter.ToUInt16(rxData, 263) + BitConverter.ToUInt16(rxData, 475) * 65536u);
+                i2C.Found = BitConverter.ToUInt16(rxData, 261) + BitConverter.ToUInt16(rxData, 473) * 65536u;
+                i2C.Ok = BitConverter.ToUInt16(rxData, 263) + BitConverter.ToUInt16(rxData, 475) * 65536u;
                 // The first 16 error counters follow offset 265. Any further counters continue at
                 // offset 477.
                 for (int j = 0; j < i2C.Errors.ArrLen; j++)
@@ -297,7 +297,7 @@ namespace uBolometerDLL
                         i2CErrors[j] = BitConverter.ToUInt16(rxData, 265 + 2 * j);
                     else
                         i2CErrors[j] = BitConverter.ToUInt16(rxData, 477 + 2 * (j - 16));
-                i2C.Errors = (StI2CStatus.DeviceErrors)i2CErrors;
+                i2C.Errors = i2CErrors;
                 i2C.DipProbeEepromWrites = BitConverter.ToUInt32(rxData, 509);
                 for (var j = 0; j < raw.ArrLen; j++)
                     raw_az[j] = BitConverter.ToUInt16(rxData, 297 + 2 * j);
@@ -333,7 +333,7 @@ namespace uBolometerDLL
                     f.DetectorStatus.Ds = BitConverter.ToUInt32(rxData, 517);
 
                 // chopper information
-                f.FrameOutputTime = (float)BitConverter.ToUInt32(rxData, 2039) * 25.0E-9f;
+                f.FrameOutputTime = BitConverter.ToUInt32(rxData, 2039) * 25.0E-9f;
                 f.AzDiagnostics.U32_2035 = BitConverter.ToUInt32(rxData, 2035);
                 f.AzDiagnostics.U32_2031 = BitConverter.ToUInt32(rxData, 2031);
                 f.AzDiagnostics.U32_2027 = BitConverter.ToUInt32(rxData, 2027);
@@ -362,7 +362,7 @@ namespace uBolometerDLL
                 f.FrameStatus.Ds |= (ushort)(((f.SystemStatus.FpgaControlReg & (1 << 3)) > 0) ? 1 << 9 : 0);
             }
 
-            f.AdcRawValues = (StAdcRawValues)raw_az;
+            f.AdcRawValues = raw_az;
             f.I2CStatus = i2C;
             f.TemperatureStatus = t;
 

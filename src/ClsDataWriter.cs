@@ -199,7 +199,7 @@ namespace uBolometerDLL
                                                 // q is the fractional position of v inside its
                                                 // 257-wide step, from 0 up to just under 1. It
                                                 // weights the difference to the next table entry.
-                                                var q = (v - d) / (float)257;
+                                                var q = (v - d) / 257f;
                                                 q *= m;
                                                 // Multiplying by 257 widens an 8-bit table value to
                                                 // 16 bits, so 255 * 257 = 65535 reaches full scale.
@@ -207,20 +207,20 @@ namespace uBolometerDLL
 
                                                 m = ClsUtils.HotIron[idx + 1][1] - gg;
                                                 d = idx * 257;
-                                                q = (v - d) / (float)257;
+                                                q = (v - d) / 257f;
                                                 q *= m;
                                                 blue = (ushort)(257 * (q + gg));
 
                                                 m = ClsUtils.HotIron[idx + 1][2] - rr;
                                                 d = idx * 257;
-                                                q = (v - d) / (float)257;
+                                                q = (v - d) / 257f;
                                                 q *= m;
                                                 green = (ushort)(257 * (q + rr));
                                             }
                                             else
                                             {
                                                 red = (ushort)(bb * 257);
-                                                green = (ushort)(rr * 257);;
+                                                green = (ushort)(rr * 257);
                                                 blue = (ushort)(gg * 257);
                                             }
 

@@ -899,7 +899,7 @@ namespace uBolometerDLL
         {
             // The int value is ignored. Any int yields a zeroed 66-entry aU32 while every named
             // field stays 0.
-            return new StAdcRawValues() { aU32 = new uint[(int)Len] };
+            return new StAdcRawValues() { aU32 = new uint[Len] };
         }
 
         /// <summary>
@@ -1167,7 +1167,7 @@ namespace uBolometerDLL
             else
             {
                 ft = 1.0f / pixelClockRate;
-                ft *= (float)Cols;
+                ft *= Cols;
             }
 
             ft *= 1000000f;
@@ -1226,7 +1226,7 @@ namespace uBolometerDLL
             // Default exposure limit is l_cols ÷ clock × 1e6 µs. For a 160-column ULIS_UL04272_032
             // at 12 MHz: 150 / 12e6 × 1e6 = 12.5, giving 12.
             float ft = 1.0f / pixelClockRate;
-            ft *= (float)l_cols;
+            ft *= l_cols;
             ft *= 1000000;
             switch (detrType)
             {

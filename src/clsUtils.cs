@@ -442,9 +442,7 @@ namespace uBolometerDLL
                 temp *= 2.047F;
                 temp *= 1.1F;
             }
-            temp = CalcTempFromVoltage(detrType, temp);
-
-            return temp;
+            return CalcTempFromVoltage(detrType, temp);
         }
 
         // The Fpga requires an immediate value from 200 for the grabtime averaging but it has to come

@@ -1869,26 +1869,22 @@ namespace uBolometerDLL
             switch(progressType)
             {
                 case EnOperatingModes.RawFrame:
-                    var rawFrame = (FrameData)e.UserState;
-                    _latestRawFrame = rawFrame;
+                    _latestRawFrame = (FrameData)e.UserState;
                     _rawFrameEvent?.Invoke(_latestRawFrame);
                     break;
                 case EnOperatingModes.AveragedRawFrames:
-                    var avFrame = (FrameData)e.UserState;
-                    _latestAveragedFrame = avFrame;
+                    _latestAveragedFrame = (FrameData)e.UserState;
                     AveragedFrameEvent?.Invoke(_latestAveragedFrame);
                     break;
                 case EnOperatingModes.AvgLockedInFrames:
-                    var avLockedFrame = (FrameData) e.UserState;
-                    _latestAveragedLockedFrame = avLockedFrame;
+                    _latestAveragedLockedFrame = (FrameData)e.UserState;
                     LockedFrameEvent?.Invoke(_latestAveragedLockedFrame);
                     break;
                 // Filtered lock-in frames are received but neither cached nor raised as an event.
                 case EnOperatingModes.FiltLockedInFrames:
                     break;
                 case EnOperatingModes.LabviewStorageFile:
-                    var dat = (byte[])e.UserState;
-                    _cardProperties.DetectorConfig.LabviewStorage = dat;
+                    _cardProperties.DetectorConfig.LabviewStorage = (byte[])e.UserState;
                     _newLabviewStorageEvent?.Invoke(_cardProperties.DetectorConfig.LabviewStorage);
                     break;
                 case EnOperatingModes.GainCalData:
@@ -1905,8 +1901,7 @@ namespace uBolometerDLL
 
         public EnErrorCodes RawRead(byte[] txBuffer, ref byte[] rxBuffer, long timeout)
         {
-            int rxLen;
-            if (_controlObject.DoCommand(EnCommands.MtypeReadGeneric, txBuffer, ref rxBuffer, out rxLen, timeout) != 0)
+            if (_controlObject.DoCommand(EnCommands.MtypeReadGeneric, txBuffer, ref rxBuffer, out _, timeout) != 0)
             {
                 return EnErrorCodes.ErrComms;
             }
@@ -1916,8 +1911,7 @@ namespace uBolometerDLL
 
         public EnErrorCodes RawWrite(byte[] txBuffer, ref byte[] rxBuffer, long timeout)
         {
-            int rxLen;
-            if (_controlObject.DoCommand(EnCommands.MtypeWriteGeneric, txBuffer, ref rxBuffer, out rxLen, timeout) != 0)
+            if (_controlObject.DoCommand(EnCommands.MtypeWriteGeneric, txBuffer, ref rxBuffer, out _, timeout) != 0)
             {
                 return EnErrorCodes.ErrComms;
             }
@@ -3285,37 +3279,27 @@ namespace uBolometerDLL
 
         public int ProxyControlDataThreadReadFromTargetDevice(int address, out ushort rxBuffer1)
         {
-            int rv = _controlObject.ReadFromCard(address, out ushort buffer);
-            rxBuffer1 = buffer;
-            return rv;
+            return _controlObject.ReadFromCard(address, out rxBuffer1);
         }
 
         public int ProxyControlDataThreadReadFromTargetDevice(int address, out short rxBuffer1)
         {
-            int rv = _controlObject.ReadFromCard(address, out short buffer);
-            rxBuffer1 = buffer;
-            return rv;
+            return _controlObject.ReadFromCard(address, out rxBuffer1);
         }
 
         public int ProxyControlDataThreadReadFromTargetDevice(int address, out byte rxBuffer1)
         {
-            int rv = _controlObject.ReadFromCard(address, out byte buffer);
-            rxBuffer1 = buffer;
-            return rv;
+            return _controlObject.ReadFromCard(address, out rxBuffer1);
         }
 
         public int ProxyControlDataThreadReadFromTargetDevice(int address, out uint rxBuffer1)
         {
-            int rv = _controlObject.ReadFromCard(address, out uint buffer);
-            rxBuffer1 = buffer;
-            return rv;
+            return _controlObject.ReadFromCard(address, out rxBuffer1);
         }
 
         public int ProxyControlDataThreadReadFromTargetDevice(int address, out float rxBuffer1)
         {
-            int rv = _controlObject.ReadFromCard(address, out float buffer);
-            rxBuffer1 = buffer;
-            return rv;
+            return _controlObject.ReadFromCard(address, out rxBuffer1);
         }
 
         public int ProxyControlDataThreadReadFrameHeader(out byte[] b)
