@@ -185,16 +185,16 @@ namespace uBolometerDLL
                                             // 257 = 255 and 32768 / 257 = 127.
                                             var idx = v / 257;
 
-                                            var bb = ClsUtils.HotIron[idx][0];
+                                            var rr = ClsUtils.HotIron[idx][0];
                                             var gg = ClsUtils.HotIron[idx][1];
-                                            var rr = ClsUtils.HotIron[idx][2];
+                                            var bb = ClsUtils.HotIron[idx][2];
 
-                                            ushort red, blue, green;
+                                            ushort red, green, blue;
 
                                             // interpolate
                                             if (idx < 255)
                                             {
-                                                var m = ClsUtils.HotIron[idx + 1][0] - bb;
+                                                var m = ClsUtils.HotIron[idx + 1][0] - rr;
                                                 var d = idx * 257;
                                                 // q is the fractional position of v inside its
                                                 // 257-wide step, from 0 up to just under 1. It
@@ -203,35 +203,35 @@ namespace uBolometerDLL
                                                 q *= m;
                                                 // Multiplying by 257 widens an 8-bit table value to
                                                 // 16 bits, so 255 * 257 = 65535 reaches full scale.
-                                                red = (ushort)(257 * (q + bb));
+                                                red = (ushort)(257 * (q + rr));
 
                                                 m = ClsUtils.HotIron[idx + 1][1] - gg;
                                                 d = idx * 257;
                                                 q = (v - d) / 257f;
                                                 q *= m;
-                                                blue = (ushort)(257 * (q + gg));
+                                                green = (ushort)(257 * (q + gg));
 
-                                                m = ClsUtils.HotIron[idx + 1][2] - rr;
+                                                m = ClsUtils.HotIron[idx + 1][2] - bb;
                                                 d = idx * 257;
                                                 q = (v - d) / 257f;
                                                 q *= m;
-                                                green = (ushort)(257 * (q + rr));
+                                                blue = (ushort)(257 * (q + bb));
                                             }
                                             else
                                             {
-                                                red = (ushort)(bb * 257);
-                                                green = (ushort)(rr * 257);
-                                                blue = (ushort)(gg * 257);
+                                                red = (ushort)(rr * 257);
+                                                blue = (ushort)(bb * 257);
+                                                green = (ushort)(gg * 257);
                                             }
 
                                             // Format48bppRgb stores 6 bytes per pixel with each
                                             // 16-bit channel low byte first. That is why the high
                                             // byte goes at the odd offset.
-                                            rgbValues[j * bmpData.Stride + i * 6 + 1] = (byte)(green >> 8);
-                                            rgbValues[j * bmpData.Stride + i * 6 + 0] = (byte)(green);
+                                            rgbValues[j * bmpData.Stride + i * 6 + 1] = (byte)(blue >> 8);
+                                            rgbValues[j * bmpData.Stride + i * 6 + 0] = (byte)(blue);
 
-                                            rgbValues[j * bmpData.Stride + i * 6 + 3] = (byte)(blue >> 8);
-                                            rgbValues[j * bmpData.Stride + i * 6 + 2] = (byte)(blue);
+                                            rgbValues[j * bmpData.Stride + i * 6 + 3] = (byte)(green >> 8);
+                                            rgbValues[j * bmpData.Stride + i * 6 + 2] = (byte)(green);
 
                                             rgbValues[j * bmpData.Stride + i * 6 + 5] = (byte)(red >> 8);
                                             rgbValues[j * bmpData.Stride + i * 6 + 4] = (byte)(red);
