@@ -398,10 +398,10 @@ namespace uBolometerDLL
         {
             // Specified packet length for USB read. A whole number divisor of 32k is probably a good plan
             var packet = new byte[65536];
-            var frameDataPlaceHolder = false;
+            var syncFound = false;
 
-            var checksum = 0U;
-            var checksum2 = 0U;
+            var payloadLength = 0U;
+            var frameLength = 0U;
 
             _worker = sender as BackgroundWorker;
 
@@ -409,16 +409,16 @@ namespace uBolometerDLL
             var state = 0; // State machine for hunting for the beginning of the Frame
 
             // track hearbeat and trigger to close port if error
-            int ptl = 0;
+            int idlePolls = 0;
             int errorCounter = 0;
 
             // Select 2048 or 256 length header (used in parser of incoming message box)
             var use2048 = true;
             // 0 means no frame has passed its checksum yet. While it is 0, checksum failures may
             // flip the header length; once it is 1 the length stays fixed.
-            var productMode2 = 0;
-            var lenFrame = 0;
-            var filFrames = 0;
+            var headerLengthFixed = 0;
+            var frameCols = 0;
+            var frameRows = 0;
             
             if (Thread.CurrentThread.Name == null)
                 Thread.CurrentThread.Name = "data thread";
@@ -428,7 +428,7 @@ namespace uBolometerDLL
             // Loop to handle incoming data transfers
             while (!_worker.CancellationPending)
             {
-                var numBytes2 = 0U;
+                var bytesLeft = 0U;
                 var numBytesAvailable = 0U;
                 var rxStatus = FTDI.FT_STATUS.FT_IO_ERROR;
 
@@ -470,24 +470,24 @@ namespace uBolometerDLL
 
                 if (numBytesAvailable > 0 && rxStatus == FTDI.FT_STATUS.FT_OK)
                 {
-                    ptl = 0; // reset port lock counter
+                    idlePolls = 0; // reset idle poll counter
 
-                    _port.Read(packet, numBytesAvailable, ref numBytes2);
+                    _port.Read(packet, numBytesAvailable, ref bytesLeft);
 
                     var i = 0U; // buffer index 
 
-                    while (numBytes2 > 0)
+                    while (bytesLeft > 0)
                     {
                         // A set _resetAcq drops any partly built frame and throws away the rest of
                         // this packet; sync is hunted again on the next read.
                         if (_resetAcq)
                         {
-                            frameDataPlaceHolder = false;
+                            syncFound = false;
                             break;
                         }
 
                         // search payload header
-                        if (!frameDataPlaceHolder)
+                        if (!syncFound)
                         {
                             switch (state)
                             {
@@ -514,7 +514,7 @@ namespace uBolometerDLL
                                     if (packet[i] == 0xF0)
                                     {
                                         state++;
-                                        frameDataPlaceHolder = true;
+                                        syncFound = true;
                                         _headerLength = use2048 ? HeaderLength2048 : HeaderLength256;
                                     }
                                     else
@@ -530,18 +530,18 @@ namespace uBolometerDLL
                                 _rxData[state - 1] = packet[i];
 
                             // housekeeping....
-                            numBytes2--;
+                            bytesLeft--;
                             i++;
                             // After the fourth sync byte, state is 4 and the else branch takes
                             // over, so this test does not end the packet in normal use.
-                            if (state > 4) numBytes2 = 0;
+                            if (state > 4) bytesLeft = 0;
                         }
                         else
                         {
                             if (state < _headerLength) // Read the payload header into _rxData one byte at a time
                             {
                                 _rxData[state++] = packet[i++];
-                                numBytes2--;
+                                bytesLeft--;
                             }
 
 
@@ -554,33 +554,32 @@ namespace uBolometerDLL
                                 if (state == _headerLength)
                                 {
                                     // calculate the length of the responding frame given the request parameters and update byte counter
-                                    filFrames = _rxData[7] * 256 + _rxData[6];
-                                    lenFrame = _rxData[5] * 256 + _rxData[4];
+                                    frameRows = _rxData[7] * 256 + _rxData[6];
+                                    frameCols = _rxData[5] * 256 + _rxData[4];
                                     var format = _rxData[8];
-                                    checksum = (uint)(filFrames * lenFrame * format);
-                                    // checksum holds the payload length in bytes. checksum2 is the
-                                    // total bytes needed: header, then payload, then a 4-byte
-                                    // checksum.
-                                    checksum2 = (uint)(checksum + _headerLength + 4);
+                                    payloadLength = (uint)(frameRows * frameCols * format);
+                                    // payloadLength is in bytes. frameLength is the total bytes
+                                    // needed: header, then payload, then a 4-byte checksum.
+                                    frameLength = (uint)(payloadLength + _headerLength + 4);
                                 } 
 
                                 // the payload header has said we have a frame about to be transferred that's larger than the receive buffer
-                                if (checksum2 > _rxData.Length)
+                                if (frameLength > _rxData.Length)
                                 {
                                     Console.Write(@"!");
                                     state = 0;
-                                    frameDataPlaceHolder = false;
+                                    syncFound = false;
                                 }
 
                                 // Retrieve the FrameCount now in case we have a USB read that has a 'bonus' bit of the next frame too
                                 var frameCount = _rxData[10];
 
-                                if (numBytes2 > 0) // We have a 'payload' of bytes to write...
+                                if (bytesLeft > 0) // We have a 'payload' of bytes to write...
                                 {
                                     // Check that writing all the remaining bytes from packet (from index i = loc) to rxData (from index startByte = state)
-                                    // with a length of numBytes2 isn't going to exceed the length of rxData.
+                                    // with a length of bytesLeft isn't going to exceed the length of rxData.
 
-                                    if (state + numBytes2 > _rxData.Length)
+                                    if (state + bytesLeft > _rxData.Length)
                                     {
                                         // We only want to copy as many bytes as are left in rxData, so that it's end is reached in the following copy).
 
@@ -588,26 +587,26 @@ namespace uBolometerDLL
 
                                         Buffer.BlockCopy(packet, (int)i, _rxData, state, numBytesToCopy);
                                         state += numBytesToCopy;
-                                        numBytes2 -= (uint)numBytesToCopy;
+                                        bytesLeft -= (uint)numBytesToCopy;
                                     }
                                     else
                                     {
-                                        Buffer.BlockCopy(packet, (int)i, _rxData, state, (int)numBytes2); state += (int)numBytes2; numBytes2 = 0;
+                                        Buffer.BlockCopy(packet, (int)i, _rxData, state, (int)bytesLeft); state += (int)bytesLeft; bytesLeft = 0;
                                     }
                                 }
 
                                 // got everything we requested
-                                if (state >= checksum2)
+                                if (state >= frameLength)
                                 {
                                     var checksumValue = 0U;
                                     // The checksum is a plain 32-bit sum of every byte from the
                                     // first sync byte to the end of the payload. It is compared
                                     // with the little-endian uint32 that follows the payload.
                                     // Overflow wraps, which matches the unchecked uint addition.
-                                    for (var sums = 0; sums < checksum2 - 4; sums++)
+                                    for (var sums = 0; sums < frameLength - 4; sums++)
                                         checksumValue += _rxData[sums];
 
-                                    if (BitConverter.ToUInt32(_rxData, (int)checksum + _headerLength) != checksumValue)
+                                    if (BitConverter.ToUInt32(_rxData, (int)payloadLength + _headerLength) != checksumValue)
                                     {
                                         CheckSumErrors++;
                                         _headerCheckSumErrors++;
@@ -616,25 +615,25 @@ namespace uBolometerDLL
                                         // header length. The length is flipped so the next sync
                                         // tries the other size. After a good frame this never
                                         // happens again.
-                                        if (_headerCheckSumErrors >= 3 && productMode2 == 0)
+                                        if (_headerCheckSumErrors >= 3 && headerLengthFixed == 0)
                                         {
                                             use2048 = !use2048;
                                             _headerCheckSumErrors = 0;
                                         }
                                         
-                                        frameDataPlaceHolder = false;
+                                        syncFound = false;
                                     }
                                     else
                                     {
                                         // The three failures that caused the header-length search
                                         // are not counted as real errors once the first good frame
                                         // arrives.
-                                        if (productMode2 == 0 && CheckSumErrors >= 3)
+                                        if (headerLengthFixed == 0 && CheckSumErrors >= 3)
                                             CheckSumErrors -= 3;
 
-                                        productMode2 = 1;
+                                        headerLengthFixed = 1;
 
-                                        frameDataPlaceHolder = false;
+                                        syncFound = false;
                                         
 
                                         // The byte cast makes the expected count wrap in the same
@@ -679,14 +678,14 @@ namespace uBolometerDLL
                                                 // payload is at least that long, only that many
                                                 // bytes are passed on; otherwise the whole payload
                                                 // is passed on.
-                                                if (filFrames * lenFrame * 4 >= LabviewStorageLength && LabviewStorageLength > 0)
+                                                if (frameRows * frameCols * 4 >= LabviewStorageLength && LabviewStorageLength > 0)
                                                 {
                                                     lvsf = new byte[LabviewStorageLength];
                                                     Buffer.BlockCopy(_rxData, _headerLength, lvsf, 0, (int)LabviewStorageLength);
                                                 }
                                                 else
                                                 {
-                                                    lvsf = new byte[filFrames * lenFrame * 4];
+                                                    lvsf = new byte[frameRows * frameCols * 4];
                                                     Buffer.BlockCopy(_rxData, _headerLength, lvsf, 0, lvsf.Length);
                                                 }
                                                 _worker.ReportProgress((int)dataFormatType, lvsf
@@ -695,9 +694,9 @@ namespace uBolometerDLL
                                                 break;
                                             case EnOperatingModes.GainCalData:
                                             case EnOperatingModes.DarkCalData:
-                                                var vframe = new float[filFrames, lenFrame];
-                                                // Calibration frames are 32-bit floats, filFrames
-                                                // rows by lenFrame columns. BlockCopy counts bytes,
+                                                var vframe = new float[frameRows, frameCols];
+                                                // Calibration frames are 32-bit floats, frameRows
+                                                // rows by frameCols columns. BlockCopy counts bytes,
                                                 // so the element count is multiplied by 4.
                                                 Buffer.BlockCopy(_rxData, _headerLength, vframe, 0, vframe.Length * 4);
 
@@ -712,7 +711,7 @@ namespace uBolometerDLL
                                             case EnOperatingModes.FiltLockedInFrames:
                                             case EnOperatingModes.AvgLockedInFrames:
                                                 var offset = 0;
-                                                var nf = filFrames - offset;
+                                                var nf = frameRows - offset;
 
                                                 short[,] frame;
 
@@ -722,17 +721,17 @@ namespace uBolometerDLL
                                                 // reported as AvgLockedInFrames whether it arrived
                                                 // as filtered or averaged.
                                                 if ((dataFormatType == EnOperatingModes.AvgLockedInFrames || dataFormatType == EnOperatingModes.FiltLockedInFrames)
-                                                    && nf == _detectorConfig.ActiveArea.Rows && lenFrame == _detectorConfig.ActiveArea.Cols * 2)
+                                                    && nf == _detectorConfig.ActiveArea.Rows && frameCols == _detectorConfig.ActiveArea.Cols * 2)
                                                 {
                                                     dataFormatType = EnOperatingModes.AvgLockedInFrames;
 
-                                                    frame = new short[nf, lenFrame / 2];
+                                                    frame = new short[nf, frameCols / 2];
                                                     try
                                                     {
-                                                        var frame_temp = new short[nf, lenFrame];
-                                                        Buffer.BlockCopy(_rxData, _headerLength + offset * lenFrame * 2, frame_temp, 0, nf * lenFrame * 2);
+                                                        var frame_temp = new short[nf, frameCols];
+                                                        Buffer.BlockCopy(_rxData, _headerLength + offset * frameCols * 2, frame_temp, 0, nf * frameCols * 2);
                                                         for (var row = 0; row < nf; row++)
-                                                            for (var col = 0; col < lenFrame; col += 2)
+                                                            for (var col = 0; col < frameCols; col += 2)
                                                                 frame[row, col / 2] = (short)Math.Sqrt(frame_temp[row, col] * frame_temp[row, col] + frame_temp[row, col + 1] * frame_temp[row, col + 1]);
 
                                                     }
@@ -744,11 +743,11 @@ namespace uBolometerDLL
                                                 }
                                                 else
                                                 {
-                                                    frame = new short[nf, lenFrame];
-                                                    // Raw frames are 16-bit values: nf rows by lenFrame
-                                                    // columns, so nf * lenFrame * 2 bytes are copied
+                                                    frame = new short[nf, frameCols];
+                                                    // Raw frames are 16-bit values: nf rows by frameCols
+                                                    // columns, so nf * frameCols * 2 bytes are copied
                                                     // after the header.
-                                                    Buffer.BlockCopy(_rxData, _headerLength + offset * lenFrame * 2, frame, 0, nf * lenFrame * 2);
+                                                    Buffer.BlockCopy(_rxData, _headerLength + offset * frameCols * 2, frame, 0, nf * frameCols * 2);
                                                 }
                                                 
                                                 _aFrame.Data = frame;
@@ -788,16 +787,16 @@ namespace uBolometerDLL
                                     }
 
                                     // got a partial frame at the end of the message block.. better save this?
-                                    if (state > checksum2)
+                                    if (state > frameLength)
                                     {
                                         if (state < _rxData.Length)
                                         {
-                                            // Move partial frame in bytes: checksum2 ->  state - checksum2
-                                            numBytes2 = (uint)(state - checksum2);
-                                            Buffer.BlockCopy(_rxData, (int)checksum2, packet, 0, (int)numBytes2);
+                                            // Move partial frame in bytes: frameLength ->  state - frameLength
+                                            bytesLeft = (uint)(state - frameLength);
+                                            Buffer.BlockCopy(_rxData, (int)frameLength, packet, 0, (int)bytesLeft);
                                         }
                                         else
-                                            numBytes2 = 0;
+                                            bytesLeft = 0;
                                         i = 0;
                                     }
 
@@ -818,15 +817,15 @@ namespace uBolometerDLL
                 {
 
                     Thread.Sleep(10);
-                    ptl++;
+                    idlePolls++;
                     // About 100 empty polls of 10 ms (roughly one second) with no data drop any
                     // partial frame and restart sync hunting. This stops a stalled transfer from
                     // joining with later data.
-                    if (ptl > 100)
+                    if (idlePolls > 100)
                     {
                         Console.Write(@"T" + state + @" ");
-                        frameDataPlaceHolder = false;
-                        ptl = state = 0;
+                        syncFound = false;
+                        idlePolls = state = 0;
                         Array.Clear(packet, 0, packet.Length);
                     }
                 }
