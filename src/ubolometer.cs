@@ -603,7 +603,7 @@ namespace uBolometerDLL
                 _controlObject.ReadDetectorSerNum(out _cardProperties.DetectorConfig.SerialNumber);
                 _controlObject.ReadHwRev(out _cardProperties.HwRev);
 
-                EnDetectorTypes myEnumVariable = EnDetectorTypes.ULIS_UL05251_026;
+                EnDetectorTypes detectorType = EnDetectorTypes.ULIS_UL05251_026;
 
                 // Up to five reads are made while the type still comes back as UnknownDetector. A byte
                 // that is not a defined EnDetectorTypes member leaves the previous value, which
@@ -614,13 +614,13 @@ namespace uBolometerDLL
                     _controlObject.ReadFromCard((int)EnFpgaRegs.Detectortype, out byte dectype);
                     try
                     {
-                        myEnumVariable = (EnDetectorTypes)Enum.Parse(typeof(EnDetectorTypes), Enum.GetName(typeof(EnDetectorTypes), dectype) ?? throw new InvalidOperationException());
+                        detectorType = (EnDetectorTypes)Enum.Parse(typeof(EnDetectorTypes), Enum.GetName(typeof(EnDetectorTypes), dectype) ?? throw new InvalidOperationException());
                     }
                     catch
                     {
                         
                     }
-                    _cardProperties.DetectorConfig.DetectorType = myEnumVariable;
+                    _cardProperties.DetectorConfig.DetectorType = detectorType;
                     i++;
                 } while ((i < 5) && (_cardProperties.DetectorConfig.DetectorType == EnDetectorTypes.UnknownDetector));
 
@@ -668,15 +668,15 @@ namespace uBolometerDLL
                 _controlObject.ReadFromCard((int)EnFpgaRegs.ActiveAreaEndCol, out j);
                 _controlObject.ReadFromCard((int)EnFpgaRegs.ActiveAreaStartRow, out ushort k);
                 _controlObject.ReadFromCard((int)EnFpgaRegs.ActiveAreaEndRow, out ushort m);
-                _controlObject.ReadFromCard((int)EnFpgaRegs.ModClkTimer, out byte irleds);
+                _controlObject.ReadFromCard((int)EnFpgaRegs.ModClkTimer, out byte regByte);
                 // The argument order here is start column, start row, end column, end row, while
                 // the reads above are 100020, 100024, 100028, 100032. This matches the write order
                 // in UpdateDetectorSettings: start column, end column, start row, end row.
                 _cardProperties.DetectorConfig.ActiveArea = new DetectorArea(i, k, j, m, _cardProperties.DetectorConfig.PixelClockRateHz, _cardProperties.DetectorConfig.DetectorType, _cardProperties.DetectorConfig.ExposureTime);
                 _controlObject.ReadFromCard((int)EnFpgaRegs.GrabTime, out dramsize);
                 _cardProperties.DetectorConfig.GrabTime = dramsize;
-                _controlObject.ReadFromCard((int)EnMicroRegs.PowerMode, out irleds);
-                _cardProperties.DetectorConfig.PowerMode = (EnPowerMode)irleds;
+                _controlObject.ReadFromCard((int)EnMicroRegs.PowerMode, out regByte);
+                _cardProperties.DetectorConfig.PowerMode = (EnPowerMode)regByte;
 
                 StModSetting setting = new StModSetting();
                 _controlObject.ReadFromCard((int)EnMicroRegs.IrModPower, out setting.SetOnPowerMw);
@@ -768,8 +768,8 @@ namespace uBolometerDLL
                 _cardProperties.DetectorConfig.OverRangePixelThreshold = OverRangePixelThreshold;
 
 
-                _controlObject.ReadFromCard((int)EnMicroRegs.DetectorHwRev, out irleds);
-                _cardProperties.DetectorConfig.HwRev = irleds;
+                _controlObject.ReadFromCard((int)EnMicroRegs.DetectorHwRev, out regByte);
+                _cardProperties.DetectorConfig.HwRev = regByte;
 
                 // The array is created only once, and later calls reuse it, overwriting all four
                 // words.
